@@ -1,0 +1,122 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using ZendaVo.Presentation.Avalonia.ViewModels;
+
+namespace ZendaVo.Presentation.Avalonia.Views;
+
+public partial class GenerationWizardView : UserControl
+{
+    public GenerationWizardView()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+
+    /// <summary>
+    /// Builds the control for one field row; every binding is relative to the row's DataContext,
+    /// which is assigned by whatever template hosts this control.
+    /// </summary>
+    private static Control BuildFieldItem()
+    {
+        var root = new StackPanel { Spacing = 0 };
+
+        var groupHeader = new StackPanel { Margin = new Thickness(0, 8, 0, 12) };
+        // The header sits outside the field panel, so it stays visible even when the field itself
+        // is hidden by IsVisible.
+        groupHeader.Bind(Visual.IsVisibleProperty, new Binding("ShowGroupHeader"));
+        root.Children.Add(groupHeader);
+
+        var groupTitle = new TextBlock
+        {
+            FontSize = 13,
+            FontWeight = FontWeight.Bold,
+            Foreground = new ImmutableSolidColorBrush(0xFF37B7B6),
+            Margin = new Thickness(0, 0, 0, 6)
+        };
+        groupTitle.Bind(TextBlock.TextProperty, new Binding("GroupName"));
+        // An empty group name hides only the title, leaving the separator line as a plain divider.
+        groupTitle.Bind(Visual.IsVisibleProperty, new Binding("GroupName") { Converter = StringConverters.IsNotNullOrEmpty });
+        groupHeader.Children.Add(groupTitle);
+
+        var separator = new Border
+        {
+            Height = 1,
+            Background = new ImmutableSolidColorBrush(0xFFCCCCCC),
+            HorizontalAlignment = HorizontalAlignment.Stretch
+        };
+        groupHeader.Children.Add(separator);
+
+        var field = new StackPanel
+        {
+            Spacing = 3,
+            Margin = new Thickness(0, 0, 6, 6)
+        };
+        field.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+        field.Bind(Visual.OpacityProperty, new Binding("Opacity"));
+        root.Children.Add(field);
+
+        var label = new TextBlock { FontSize = 11 };
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        // Boolean fields show their label as the checkbox content instead, so the separate label
+        // is hidden to avoid showing it twice.
+        label.Bind(Visual.IsVisibleProperty, new Binding("!IsBoolean"));
+        field.Children.Add(label);
+
+        var valueBox = new TextBox();
+        valueBox.Bind(TextBox.TextProperty, new Binding("Value"));
+        valueBox.Bind(Visual.IsVisibleProperty, new Binding("IsText"));
+        // Read-only alone still lets the box take focus and show a caret; binding Focusable as
+        // well keeps locked fields out of the tab order.
+        valueBox.Bind(TextBox.IsReadOnlyProperty, new Binding("!IsEditable"));
+        valueBox.Bind(InputElement.FocusableProperty, new Binding("IsEditable"));
+        field.Children.Add(valueBox);
+
+        var checkBox = new CheckBox();
+        checkBox.Bind(ContentControl.ContentProperty, new Binding("Label"));
+        checkBox.Bind(CheckBox.IsCheckedProperty, new Binding("BoolValue"));
+        checkBox.Bind(InputElement.IsEnabledProperty, new Binding("IsEditable"));
+        checkBox.Bind(Visual.IsVisibleProperty, new Binding("IsBoolean"));
+        field.Children.Add(checkBox);
+
+        var optionBox = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
+        optionBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
+        optionBox.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedOption"));
+        optionBox.Bind(InputElement.IsEnabledProperty, new Binding("IsEditable"));
+        optionBox.Bind(Visual.IsVisibleProperty, new Binding("IsEnum"));
+        // Each option is rendered by BuildEnumOptionItem; the option and scope arguments are
+        // unused here, so the item relies on its inherited DataContext.
+        optionBox.ItemTemplate = new FuncDataTemplate<EnumOption>((option, scope) => BuildEnumOptionItem());
+        field.Children.Add(optionBox);
+
+        var customApnBox = new TextBox();
+        customApnBox.Bind(TextBox.TextProperty, new Binding("CustomApn"));
+        // The watermark comes from a resource observable rather than a binding, so it follows
+        // resource changes such as a language switch.
+        customApnBox.Bind(TextBox.WatermarkProperty, customApnBox.GetResourceObservable("TemplateEditor.CustomApnWatermark"));
+        customApnBox.Bind(Visual.IsVisibleProperty, new Binding("ShowCustomApn"));
+        customApnBox.Bind(TextBox.IsReadOnlyProperty, new Binding("!IsEditable"));
+        customApnBox.Bind(InputElement.FocusableProperty, new Binding("IsEditable"));
+        field.Children.Add(customApnBox);
+
+        var customApnInfo = new TextBlock
+        {
+            FontSize = 11,
+            Foreground = new ImmutableSolidColorBrush(0xFF37B7B6),
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 4, 0, 4)
+        };
+        customApnInfo.Bind(TextBlock.TextProperty, customApnInfo.GetResourceObservable("TemplateEditor.CustomApnInfo"));
+        // The hint has its own visibility flag, separate from ShowCustomApn, so it can be shown or
+        // hidden independently of the APN box.
+        customApnInfo.Bind(Visual.IsVisibleProperty, new Binding("ShowCustomApnInfo"));
+        field.Children.Add(customApnInfo);
+
+        return root;
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using ZendaVo.Presentation.Avalonia.ViewModels;
+
+namespace ZendaVo.Presentation.Avalonia.Views;
+
+public partial class TemplateEditorView : UserControl
+{
+    public TemplateEditorView()
+    {
+        InitializeComponent();
+        DataContextChanged += OnDataContextChanged;
+    }
+
+    private void OnDataContextChanged(object? sender, EventArgs e)
+    {
+        if (DataContext is TemplateEditorViewModel vm)
+        {
+            vm.PropertyChanged += OnViewModelPropertyChanged;
+        }
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(TemplateEditorViewModel.SelectedSection))
+            return;
+
+        // Waits until Loaded priority so the new section's template is built; searching now could
+        // find the previous section's ScrollViewer or none.
+        Dispatcher.UIThread.Post(() =>
+        {
+            // The ScrollViewer comes from a data template, so it is found through the visual tree,
+            // not by name.
+            var scrollViewer = SectionContentControl
+                ?.GetVisualDescendants()
+                .OfType<ScrollViewer>()
+                .FirstOrDefault();
+
+            scrollViewer?.SetCurrentValue(ScrollViewer.OffsetProperty, new global::Avalonia.Vector(0, 0));
+        }, DispatcherPriority.Loaded);
+    }
+}
