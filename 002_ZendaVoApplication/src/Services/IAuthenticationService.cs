@@ -1,7 +1,5 @@
 using ZendaVo.Application.DTOs.Auth;
 using ZendaVo.Core.Interfaces;
-using ZendaVo.Core.Security;
-using ZendaVo.Core.Models;
 
 namespace ZendaVo.Application.Services;
 

@@ -39,3 +39,9 @@ public interface IBackupService
     /// <summary>Détails complets d'une sauvegarde : mot de passe + tous les chemins de fichiers.</summary>
     Task<BackupDetails> GetBackupDetailsAsync(int deviceId, CancellationToken ct = default);
 }
+
+/// <summary>DeviceId is the database key, DeviceInternalId the device's generated identifier.</summary>
+public record DeviceBackupSummary(int DeviceId, string DeviceName, string DeviceInternalId,
+    bool HasBackup, bool BackupIncludesCerts, bool HasGeneratedJson);
+
+public record BackupDetails(string ConfJson, IReadOnlyList<string> CertFileNames);

@@ -28,6 +28,12 @@ public class CurrentUserService : ICurrentUserService
     /// <inheritdoc/>
     public bool IsAuthenticated => _currentUser is not null;
 
+    /// <inheritdoc/>
+    public bool IsAdmin => Role == UserRole.Admin;
+
+    /// <inheritdoc/>
+    public bool IsSupervisorOrAbove => Role >= UserRole.Supervisor;
+
     /// <summary>
     /// Stores the authenticated user so subsequent services can read the identity.
     /// </summary>

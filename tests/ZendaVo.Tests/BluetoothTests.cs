@@ -1,0 +1,52 @@
+using ZendaVo.Core.Services;
+using Xunit;
+
+namespace ZendaVo.Tests;
+
+/// <summary>The Linux service against the stand-ins in stubs/ (bluetoothctl, bleak).</summary>
+public class BluetoothTests
+{
+    private const string PinDevice = "C0:FF:EE:00:00:01";
+
+    private static Progress<BluetoothTransferEvent> Answering(string answer, List<BluetoothTransferEvent>? seen = null)
+        => new(e =>
+        {
+            lock (seen ?? []) seen?.Add(e);
+            if (e.EventType == BluetoothTransferEvent.PinRequired) File.WriteAllText(e.Message!, answer);
+        });
+
+    [Fact]
+    public async Task Scan_FindsOnlyTheListedZenleMexDevices()
+    {
+        using var host = new TestHost();
+        var found = await host.Get<IBluetoothService>().DiscoverBleDevicesAsync(1);
+        Assert.Equal(["C0:FF:EE:00:00:01", "C0:FF:EE:00:00:02"], found.Select(d => d.Id).Order());
+        Assert.True(await host.Get<IBluetoothService>().IsBluetoothAvailableAsync());
+    }
+
+    [Fact]
+    public async Task Pairing_FailsWithWrongPin_ThenWriteDeliversFilesAfterRightPin()
+    {
+        using var host = new TestHost();
+        var ble = host.Get<IBluetoothService>();
+        var conf = Path.Combine(host.Dir, "conf.json");
+        var key = Path.Combine(host.Dir, "vpn.key");
+        await File.WriteAllTextAsync(conf, new string('c', 500));
+        await File.WriteAllTextAsync(key, "KEY");
+
+        Assert.False((await ble.ConnectAndVerifyAsync(PinDevice, Answering("000000"))).Success);
+        Assert.False((await ble.WriteMultipleFilesAsync(PinDevice, [(conf, 1)])).Success);
+
+        Assert.True((await ble.ConnectAndVerifyAsync(PinDevice, Answering("123456"))).Success);
+        var events = new List<BluetoothTransferEvent>();
+        var result = await ble.WriteMultipleFilesAsync(PinDevice, [(key, 6), (conf, 1)], true, Answering("", events));
+        Assert.True(result.Success, result.Message);
+
+        var received = Path.Combine(TestHost.Root, "sim", "C0_FF_EE_00_00_01");
+        Assert.Equal(new string('c', 500), await File.ReadAllTextAsync(Path.Combine(received, "conf.json")));
+        Assert.Equal(["FILE 6 vpn.key 3", "FILE 1 conf.json 500", "RESTART"], await File.ReadAllLinesAsync(Path.Combine(received, "received.log")));
+        await Task.Delay(100);
+        lock (events) Assert.Contains(events, e => e.EventType == "file_done" && e.FileIndex == 1);
+        Assert.True(await ble.UnpairDeviceAsync(PinDevice));
+    }
+}

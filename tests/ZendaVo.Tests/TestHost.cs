@@ -1,0 +1,48 @@
+using System.Runtime.CompilerServices;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using ZendaVo.Infrastructure;
+using ZendaVo.Infrastructure.Data;
+
+namespace ZendaVo.Tests;
+
+/// <summary>The services as AddInfrastructure joins them, over a fresh migrated SQLite file.</summary>
+public sealed class TestHost : IDisposable
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "zendavo-tests-" + Guid.NewGuid().ToString("N"));
+
+    /// <summary>Keeps app data, backups and the simulated devices out of the user's folders.</summary>
+    [ModuleInitializer]
+    internal static void Isolate()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
+        Environment.SetEnvironmentVariable("ZENLEMEX_SIM_DIR", Path.Combine(Root, "sim"));
+        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
+        Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("PYTHONPATH", stubs);
+    }
+
+    public ServiceProvider Provider { get; }
+    public IServiceScope Scope { get; }
+    public string Dir { get; } = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+
+    public TestHost(Action<IServiceCollection>? configure = null)
+    {
+        Directory.CreateDirectory(Dir);
+        var services = new ServiceCollection();
+        services.AddInfrastructure($"Data Source={Path.Combine(Dir, "app.db")}");
+        configure?.Invoke(services);
+        Provider = services.BuildServiceProvider();
+        Scope = Provider.CreateScope();
+        Get<AppDbContext>().Database.Migrate();
+    }
+
+    public T Get<T>() where T : notnull => Scope.ServiceProvider.GetRequiredService<T>();
+
+    public void Dispose()
+    {
+        Scope.Dispose();
+        Provider.Dispose();
+    }
+}
