@@ -24,4 +24,6 @@ public partial class MainWindow : Window
         login.Show();
         Close();
     }
+
+    private void OnOpenManual(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e) => ManualHelper.OpenManual();
 }

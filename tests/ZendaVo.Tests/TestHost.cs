@@ -15,8 +15,9 @@ public sealed class TestHost : IDisposable
     [ModuleInitializer]
     internal static void Isolate()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-        Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
+        // Application data resolves only to folders that exist.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(Root, "home")).FullName);
         Environment.SetEnvironmentVariable("ZENLEMEX_SIM_DIR", Path.Combine(Root, "sim"));
         var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
         Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));

@@ -998,7 +998,7 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
         // Same order as files, so the service's FileIndex still matches the labels.
         var fileList = files.Select(f => (f.Path, f.Code)).ToList();
         var result = await _bluetoothService.WriteMultipleFilesAsync(
-            deviceId, fileList, cleanBeforeWrite: true, progress, _operationCts.Token);
+            deviceId, fileList, restartAfter: true, progress, _operationCts.Token);
 
         if (!result.Success)
         {

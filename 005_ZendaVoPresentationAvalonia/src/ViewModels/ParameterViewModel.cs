@@ -123,7 +123,17 @@ public partial class ParameterViewModel : ObservableObject
     public string? CheckboxLabel { get; init; }
 
     /// <summary>When true, the controls are shown with a read-only treatment (no hover, no click, no focus).</summary>
-    public bool IsReadOnly { get; init; }
+    public bool IsReadOnly { get; set; }
+
+    /// <summary>
+    /// The option lists of the auth method, UART, TCP, MQTT transport and switch alert pickers,
+    /// besides the generic EnumOptions.
+    /// </summary>
+    public IReadOnlyList<EnumOption>? AuthEnumOptions { get; set; }
+    public IReadOnlyList<EnumOption>? UartEnumOptions { get; set; }
+    public IReadOnlyList<EnumOption>? TcpEnumOptions { get; set; }
+    public IReadOnlyList<EnumOption>? MqttEnumOptions { get; set; }
+    public IReadOnlyList<EnumOption>? SwitchAlertStateOptions { get; set; }
 
     /// <summary>
     /// When IsPersonalizable is true, the opacity is 1.0 (default behavior).

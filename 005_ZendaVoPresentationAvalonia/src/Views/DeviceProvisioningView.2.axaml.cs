@@ -12,10 +12,10 @@ namespace ZendaVo.Presentation.Avalonia.Views;
 
 public partial class DeviceProvisioningView : UserControl
 {
-    public static readonly StyledProperty<DeviceItemViewModel?> DeviceItemProperty =
-        AvaloniaProperty.Register<DeviceProvisioningView, DeviceItemViewModel?>(nameof(DeviceItem));
+    public static readonly StyledProperty<BluetoothDeviceItemViewModel?> DeviceItemProperty =
+        AvaloniaProperty.Register<DeviceProvisioningView, BluetoothDeviceItemViewModel?>(nameof(DeviceItem));
 
-    public DeviceItemViewModel? DeviceItem
+    public BluetoothDeviceItemViewModel? DeviceItem
     {
         get => GetValue(DeviceItemProperty);
         set => SetValue(DeviceItemProperty, value);
@@ -63,7 +63,7 @@ public partial class DeviceProvisioningView : UserControl
             Foreground = new ImmutableSolidColorBrush(0xFF9E9E9E),
             FontFamily = new FontFamily("monospace")
         };
-        addressText.Bind(TextBlock.TextProperty, new Binding("Address"));
+        addressText.Bind(TextBlock.TextProperty, new Binding("Id"));
         info.Children.Add(addressText);
 
         var badge = new Border
@@ -89,9 +89,9 @@ public partial class DeviceProvisioningView : UserControl
             Height = 8,
             VerticalAlignment = VerticalAlignment.Center
         };
-        // The dot, label and dBm text all bind SignalBrush, so they share one colour; the badge
+        // The dot, label and dBm text all bind SignalColor, so they share one colour; the badge
         // background comes separately from SignalBackground.
-        signalDot.Bind(Shape.FillProperty, new Binding("SignalBrush"));
+        signalDot.Bind(Shape.FillProperty, new Binding("SignalColor"));
         badgeContent.Children.Add(signalDot);
 
         var signalText = new TextBlock
@@ -101,7 +101,7 @@ public partial class DeviceProvisioningView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         signalText.Bind(TextBlock.TextProperty, new Binding("SignalLabel"));
-        signalText.Bind(TextBlock.ForegroundProperty, new Binding("SignalBrush"));
+        signalText.Bind(TextBlock.ForegroundProperty, new Binding("SignalColor"));
         badgeContent.Children.Add(signalText);
 
         var rssiText = new TextBlock
@@ -109,9 +109,9 @@ public partial class DeviceProvisioningView : UserControl
             FontSize = 11,
             VerticalAlignment = VerticalAlignment.Center
         };
-        // For an Rssi of -67 this shows "(-67 dBm)".
-        rssiText.Bind(TextBlock.TextProperty, new Binding("Rssi") { StringFormat = "({0} dBm)" });
-        rssiText.Bind(TextBlock.ForegroundProperty, new Binding("SignalBrush"));
+        // For a SignalStrength of -67 this shows "(-67 dBm)".
+        rssiText.Bind(TextBlock.TextProperty, new Binding("SignalStrength") { StringFormat = "({0} dBm)" });
+        rssiText.Bind(TextBlock.ForegroundProperty, new Binding("SignalColor"));
         badgeContent.Children.Add(rssiText);
 
         var selectButton = new Button

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
@@ -19,6 +20,8 @@ public partial class DeviceProvisioningView : UserControl
     public DeviceProvisioningView()
     {
         InitializeComponent();
+        DevicesList.ItemTemplate = new FuncDataTemplate<BluetoothDeviceItemViewModel>((_, _) => BuildView());
+        WriteLogList.ItemTemplate = new FuncDataTemplate<WriteLogEntry>((_, _) => (Control)ViewBuildClosure.BuildStatusMessage(null!));
 
         DataContextChanged += OnDataContextChanged;
         Loaded += OnLoaded;

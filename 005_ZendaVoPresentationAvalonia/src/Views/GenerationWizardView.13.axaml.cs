@@ -15,11 +15,6 @@ namespace ZendaVo.Presentation.Avalonia.Views;
 
 public partial class GenerationWizardView : UserControl
 {
-    public GenerationWizardView()
-    {
-        InitializeComponent();
-    }
-
     private partial class GenerationWizardContentClosure
     {
         /// <summary>
@@ -99,7 +94,7 @@ public partial class GenerationWizardView : UserControl
             comboBox.Bind(InputElement.IsEnabledProperty, new Binding("IsEditable"));
             comboBox.Bind(Visual.IsVisibleProperty, new Binding("IsEnum"));
             comboBox.HorizontalAlignment = HorizontalAlignment.Stretch;
-            comboBox.ItemTemplate = new FuncDataTemplate<EnumOption>((_, _) => Build_24(serviceProvider) as Control);
+            comboBox.ItemTemplate = new FuncDataTemplate<EnumOption>((_, _) => BuildValueText());
 
             return root;
         }

@@ -8,7 +8,7 @@ namespace ZendaVo.Presentation.Avalonia.Views;
 /// <summary>
 /// Declares no members of its own, so all behaviour comes from UserControl.
 /// </summary>
-public class GenerationWizardView : UserControl
+public partial class GenerationWizardView : UserControl
 {
 
 }

@@ -28,7 +28,7 @@ public partial class GenerationWizardView : UserControl
             grid.Children.Add(textPanel);
 
             var labelText = new TextBlock { FontWeight = FontWeight.SemiBold };
-            labelText.Bind(TextBlock.TextProperty, new Binding("Label"));
+            labelText.Bind(TextBlock.TextProperty, new Binding("TemplateName"));
             textPanel.Children.Add(labelText);
 
             // Trimming only works because this text sits in the star column; in an Auto column it
@@ -39,7 +39,7 @@ public partial class GenerationWizardView : UserControl
                 FontSize = 12,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            subtitleText.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitleText.Bind(TextBlock.TextProperty, new Binding("Description"));
             textPanel.Children.Add(subtitleText);
 
             var badgeText = new TextBlock
@@ -51,7 +51,7 @@ public partial class GenerationWizardView : UserControl
             };
             Grid.SetColumn(badgeText, 1);
             // A StatusBadge of 3 shows as "v3".
-            badgeText.Bind(TextBlock.TextProperty, new Binding("StatusBadge") { StringFormat = "v{0}" });
+            badgeText.Bind(TextBlock.TextProperty, new Binding("Version") { StringFormat = "v{0}" });
             grid.Children.Add(badgeText);
 
             var detailText = new TextBlock
@@ -63,7 +63,7 @@ public partial class GenerationWizardView : UserControl
             Grid.SetColumn(detailText, 2);
             // The day and month pattern only applies when BadgeDetail is a date value, and the
             // month name follows the current culture.
-            detailText.Bind(TextBlock.TextProperty, new Binding("BadgeDetail") { StringFormat = "{0:dd MMM yyyy}" });
+            detailText.Bind(TextBlock.TextProperty, new Binding("UpdatedAt") { StringFormat = "{0:dd MMM yyyy}" });
             grid.Children.Add(detailText);
 
             return grid;
@@ -78,18 +78,18 @@ public partial class GenerationWizardView : UserControl
             };
 
             var labelText = new TextBlock();
-            labelText.Bind(TextBlock.TextProperty, new Binding("Label"));
+            labelText.Bind(TextBlock.TextProperty, new Binding("Name"));
             labelText.FontWeight = FontWeight.SemiBold;
             panel.Children.Add(labelText);
 
             var numberText = new TextBlock();
             // A BatchNumber of 4 shows as "(N°4)".
-            numberText.Bind(TextBlock.TextProperty, new Binding("BatchNumber") { StringFormat = "(N°{0})" });
+            numberText.Bind(TextBlock.TextProperty, new Binding("Number") { StringFormat = "(N°{0})" });
             numberText.Opacity = 0.6;
             numberText.FontSize = 11;
             numberText.VerticalAlignment = VerticalAlignment.Center;
             // The same BatchNumber drives visibility, so a zero or negative number is never shown.
-            numberText.Bind(Visual.IsVisibleProperty, new Binding("BatchNumber") { Converter = NumberConverters.IsPositive });
+            numberText.Bind(Visual.IsVisibleProperty, new Binding("Number") { Converter = NumberConverters.IsPositive });
             panel.Children.Add(numberText);
 
             return panel;

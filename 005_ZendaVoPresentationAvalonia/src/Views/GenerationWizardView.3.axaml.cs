@@ -111,7 +111,7 @@ public partial class GenerationWizardView : UserControl
                 BorderThickness = new Thickness(3, 0, 0, 0),
                 BorderBrush = new ImmutableSolidColorBrush(0xFF4CAF50)
             };
-            root.Bind(Visual.IsVisibleProperty, new Binding("IsValid"));
+            root.Bind(Visual.IsVisibleProperty, new Binding("Success"));
 
             // The status column is fixed at 80 wide so the name column takes the rest and is
             // trimmed first when space runs short.
@@ -125,7 +125,7 @@ public partial class GenerationWizardView : UserControl
             var nameText = new TextBlock();
             grid.Children.Add(nameText);
             Grid.SetColumn(nameText, 0);
-            nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+            nameText.Bind(TextBlock.TextProperty, new Binding("DeviceName"));
             nameText.FontWeight = FontWeight.SemiBold;
             nameText.FontSize = 12;
             nameText.TextTrimming = TextTrimming.CharacterEllipsis;

@@ -16,11 +16,6 @@ namespace ZendaVo.Presentation.Avalonia.Views;
 /// </summary>
 public partial class GenerationWizardView : UserControl
 {
-    public GenerationWizardView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private partial class XamlClosure_2
     {
         /// <summary>
@@ -40,7 +35,7 @@ public partial class GenerationWizardView : UserControl
             };
             // The "!" prefix negates the bound value, so the card is shown only while IsGenerating
             // is false and disappears for the whole generation run.
-            card.Bind(Visual.IsVisibleProperty, new Binding("!IsGenerating"));
+            card.Bind(Visual.IsVisibleProperty, new Binding("!Success"));
 
             var content = new StackPanel { Spacing = 2 };
             card.Child = content;
@@ -52,7 +47,7 @@ public partial class GenerationWizardView : UserControl
                 Foreground = new ImmutableSolidColorBrush(0xFFCC0000),
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("DeviceName"));
             content.Children.Add(title);
 
             var message = new TextBlock
@@ -61,7 +56,7 @@ public partial class GenerationWizardView : UserControl
                 Foreground = new ImmutableSolidColorBrush(0xFF5A3030),
                 TextWrapping = TextWrapping.Wrap
             };
-            message.Bind(TextBlock.TextProperty, new Binding("Message"));
+            message.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
             content.Children.Add(message);
 
             return card;
@@ -144,16 +139,16 @@ public partial class GenerationWizardView : UserControl
                 FontSize = 13,
                 FontWeight = FontWeight.Bold
             };
-            hint.Bind(TextBlock.TextProperty, new Binding("HintText"));
+            hint.Bind(TextBlock.TextProperty, new Binding("SubsectionLabel"));
             hintBorder.Child = hint;
 
             var parameters = new ItemsControl();
             parameters.Bind(ItemsControl.ItemsSourceProperty, new Binding("Parameters"));
-            parameters.Bind(Visual.OpacityProperty, new Binding("ParametersOpacity"));
+            parameters.Bind(Visual.OpacityProperty, new Binding("GroupOpacity"));
             // Each parameter item is typed as ParameterViewModel and is built by Build_8 with the
             // same service provider.
             parameters.ItemTemplate = new FuncDataTemplate<ViewModels.ParameterViewModel>(
-                (_, _) => (Control)Build_8(serviceProvider));
+                (_, _) => BuildFieldItem());
             panel.Children.Add(parameters);
 
             return panel;

@@ -14,11 +14,6 @@ namespace ZendaVo.Presentation.Avalonia.Views;
 
 public partial class GenerationWizardView : UserControl
 {
-    public GenerationWizardView()
-    {
-        InitializeComponent();
-    }
-
     private partial class GenerationWizardContentClosure
     {
         /// <summary>
@@ -98,7 +93,7 @@ public partial class GenerationWizardView : UserControl
             comboBox.Bind(ComboBox.IsEnabledProperty, new Binding("IsEditable"));
             comboBox.Bind(Visual.IsVisibleProperty, new Binding("IsEnum"));
             // The template applies only to EnumOption items.
-            comboBox.ItemTemplate = new FuncDataTemplate<EnumOption>((_, _) => (Control)Build_9(serviceProvider));
+            comboBox.ItemTemplate = new FuncDataTemplate<EnumOption>((_, _) => BuildValueText());
 
             return root;
         }

@@ -15,7 +15,7 @@ public partial class GenerationWizardView : UserControl
     private static Control BuildValueText()
     {
         var text = new TextBlock();
-        text.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        text.Bind(TextBlock.TextProperty, new Binding("Display"));
         return text;
     }
 
@@ -31,7 +31,7 @@ public partial class GenerationWizardView : UserControl
         items.Bind(Visual.OpacityProperty, new Binding("Opacity"));
         // Each item is built fresh from BuildParameterItem; the lambda ignores the
         // ParameterViewModel, so item content comes from bindings against the item's DataContext.
-        items.ItemTemplate = new FuncDataTemplate<ParameterViewModel>((parameter, scope) => BuildParameterItem());
+        items.ItemTemplate = new FuncDataTemplate<ParameterViewModel>((parameter, scope) => BuildFieldItem());
 
         return panel;
     }

@@ -15,11 +15,6 @@ namespace ZendaVo.Presentation.Avalonia.Views;
 
 public partial class GenerationWizardView : UserControl
 {
-    public GenerationWizardView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one row: an optional group header, then an editor for the setting. The setting's type
     /// flags decide whether a text box, a checkbox or a drop-down list is shown.
@@ -89,7 +84,7 @@ public partial class GenerationWizardView : UserControl
         comboBox.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedOption"));
         comboBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsReadOnly"));
         comboBox.Bind(Visual.IsVisibleProperty, new Binding("IsEnum"));
-        comboBox.ItemTemplate = new FuncDataTemplate<EnumOption>((_, _) => BuildEnumOptionItem());
+        comboBox.ItemTemplate = new FuncDataTemplate<EnumOption>((_, _) => BuildValueText());
         item.Children.Add(comboBox);
 
         root.Children.Add(item);

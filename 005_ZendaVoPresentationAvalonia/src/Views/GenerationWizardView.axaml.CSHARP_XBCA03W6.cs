@@ -45,18 +45,15 @@ namespace ZendaVo.Presentation.Avalonia.Views {
                 FontSize = 13,
                 FontWeight = FontWeight.Bold
             };
-            headerText.Bind(TextBlock.TextProperty, new Binding("Title"));
+            headerText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
             header.Child = headerText;
 
             var parameters = new ItemsControl();
             panel.Children.Add(parameters);
             parameters.Bind(ItemsControl.ItemsSourceProperty, new Binding("Parameters"));
-            // Opacity binds to the section's own Opacity property, so only the parameter list
-            // fades; the header and title above it stay fully opaque.
-            parameters.Bind(Visual.OpacityProperty, new Binding("Opacity"));
             // The template ignores the row item and its parent, so every row gets a fresh control
             // whose bindings resolve against the ParameterViewModel set as its data context.
-            parameters.ItemTemplate = new FuncDataTemplate<ParameterViewModel>((_, _) => BuildParameterRow());
+            parameters.ItemTemplate = new FuncDataTemplate<ParameterViewModel>((_, _) => BuildFieldItem());
 
             return panel;
         }

@@ -1,8 +1,12 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using ZendaVo.Application.DTOs.Devices;
+using ZendaVo.Application.DTOs.Generation;
+using ZendaVo.Application.DTOs.Templates;
 using ZendaVo.Presentation.Avalonia.ViewModels;
 using System;
 
@@ -13,6 +17,16 @@ public partial class GenerationWizardView : UserControl
     public GenerationWizardView()
     {
         InitializeComponent();
+        // The builders of the other parts are the item templates of the lists.
+        Step1ListBox.ItemTemplate = new FuncDataTemplate<TemplateDto>((_, _) => (Control)GenerationWizardContentClosure.BuildWizardLayout(null!));
+        Step2ListBox.ItemTemplate = new FuncDataTemplate<DeviceDto>((_, _) => (Control)XamlClosure_2.Build_6(null!));
+        SharedSectionsList.ItemTemplate = new FuncDataTemplate<TemplateSectionViewModel>((_, _) => BuildParameterSection());
+        PersonalizeDeviceBox.ItemTemplate = new FuncDataTemplate<DeviceDto>((_, _) => (Control)GenerationWizardContentClosure.BuildNumberPanel(null!));
+        DeviceGroupsList.ItemTemplate = new FuncDataTemplate<PersonalizableGroupViewModel>((_, _) => (Control)XamlClosure_2.Build_7(null!));
+        ResultsList.ItemTemplate = new FuncDataTemplate<GenerationResult>((_, _) => new StackPanel
+        {
+            Children = { (Control)XamlClosure_2.Build_4(null!), (Control)XamlClosure_2.Build_5(null!) }
+        });
     }
 
     protected override void OnDataContextChanged(EventArgs e)
@@ -32,7 +46,27 @@ public partial class GenerationWizardView : UserControl
             vm.ScrollToStep1SelectedRequested += OnScrollToStep1Selected;
             vm.ScrollToStep2SelectedRequested -= OnScrollToStep2Selected;
             vm.ScrollToStep2SelectedRequested += OnScrollToStep2Selected;
+            vm.CopyToClipboardRequested -= OnCopyToClipboard;
+            vm.CopyToClipboardRequested += OnCopyToClipboard;
+            vm.PropertyChanged -= OnViewModelPropertyChanged;
+            vm.PropertyChanged += OnViewModelPropertyChanged;
+            UpdateVisualState(vm);
         }
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (sender is GenerationWizardViewModel vm && e.PropertyName == nameof(GenerationWizardViewModel.IsGenerating))
+            UpdateVisualState(vm);
+    }
+
+    /// <summary>The "generating" class dims the wizard and shows the wait cursor during a run.</summary>
+    private void UpdateVisualState(GenerationWizardViewModel vm) => Classes.Set("generating", vm.IsGenerating);
+
+    private async void OnCopyToClipboard(object? sender, string text)
+    {
+        if (TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
+            await clipboard.SetTextAsync(text);
     }
 
     private void OnFocusStep2FirstField(object? sender, EventArgs e)

@@ -6,11 +6,42 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Avalonia.Controls.Templates;
+using Avalonia.Platform.Storage;
+using ZendaVo.Presentation.Avalonia.ViewModels;
 
 namespace ZendaVo.Presentation.Avalonia.Views;
 
 public partial class SettingsView : UserControl
 {
+	public SettingsView()
+	{
+		InitializeComponent();
+		LanguageComboBox.ItemTemplate = new FuncDataTemplate<LanguageOption>((_, _) => (Control)XamlBuildClosure.BuildRoot(null!));
+	}
+
+	protected override void OnDataContextChanged(EventArgs e)
+	{
+		base.OnDataContextChanged(e);
+		if (DataContext is SettingsViewModel vm)
+		{
+			vm.SelectExportPathRequested -= OnSelectExportPath;
+			vm.SelectExportPathRequested += OnSelectExportPath;
+		}
+	}
+
+	private async void OnSelectExportPath(object? sender, EventArgs e)
+	{
+		if (DataContext is not SettingsViewModel vm || TopLevel.GetTopLevel(this) is not { } topLevel) return;
+		var folders = await topLevel.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+		{
+			Title = "Select Export Folder",
+			AllowMultiple = false
+		});
+		if (folders.Count == 1)
+			vm.ExportPath = folders[0].Path.LocalPath;
+	}
+
 	private class XamlBuildClosure
 	{
 		public static object BuildRoot(IServiceProvider serviceProvider)
