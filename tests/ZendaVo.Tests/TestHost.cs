@@ -2,7 +2,13 @@ using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ZendaVo.Infrastructure;
+using ZendaVo.Application.Services;
 using ZendaVo.Infrastructure.Data;
+using ZendaVo.Presentation.Avalonia.Services;
+using ZendaVo.Presentation.Avalonia.ViewModels;
+
+// The simulated devices keep their pairing on disk, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ZendaVo.Tests;
 
@@ -28,15 +34,31 @@ public sealed class TestHost : IDisposable
     public IServiceScope Scope { get; }
     public string Dir { get; } = Path.Combine(Root, Guid.NewGuid().ToString("N"));
 
-    public TestHost(Action<IServiceCollection>? configure = null)
+    public TestHost()
     {
         Directory.CreateDirectory(Dir);
         var services = new ServiceCollection();
         services.AddInfrastructure($"Data Source={Path.Combine(Dir, "app.db")}");
-        configure?.Invoke(services);
+        AddPresentation(services);
         Provider = services.BuildServiceProvider();
         Scope = Provider.CreateScope();
         Get<AppDbContext>().Database.Migrate();
+    }
+
+    /// <summary>The view models and Avalonia services as App.ConfigureServices registers them.</summary>
+    public static void AddPresentation(IServiceCollection services)
+    {
+        services.AddSingleton<IThemeService, AvaloniaThemeService>();
+        services.AddSingleton<ILocalizationService, AvaloniaLocalizationService>();
+        services.AddTransient<LoginViewModel>();
+        services.AddTransient<TemplateListViewModel>();
+        services.AddTransient<TemplateEditorViewModel>();
+        services.AddTransient<GenerationWizardViewModel>();
+        services.AddTransient<DeviceProvisioningViewModel>();
+        services.AddTransient<SettingsViewModel>();
+        services.AddTransient<ValidationFileViewModel>();
+        services.AddTransient<RecoveryViewModel>();
+        services.AddTransient<MainWindowViewModel>();
     }
 
     public T Get<T>() where T : notnull => Scope.ServiceProvider.GetRequiredService<T>();
