@@ -104,7 +104,7 @@ public partial class App : global::Avalonia.Application
         base.OnFrameworkInitializationCompleted();
     }
 
-    private static void ConfigureServices(IServiceCollection services, string appDataDir)
+    internal static void ConfigureServices(IServiceCollection services, string appDataDir)
     {
         var dbPath = Path.Combine(appDataDir, "app.db");
         services.AddInfrastructure("Data Source=" + dbPath);

@@ -124,7 +124,7 @@ public class InfrastructureTests
     [InlineData("""{"system":{"rtc":{"ntp_server":"a"},"icmp":{"server":"b"}},"connectivity":{"vpn":{"enable_vpn":true}}}""", false, "R6.1")]
     [InlineData("""{"system":{"rtc":{"ntp_server":"a"},"icmp":{"server":"b"}},"connectivity":{"bridge":{"uart":{"parity":1}}}}""", false, "R4.2")]
     [InlineData("""{"system":{"rtc":{"ntp_server":"a","ntp_port":0},"icmp":{"server":"b"}}}""", false, "R3.1")]
-    [InlineData("""{"system":{"rtc":{"ntp_server":"a"},"icmp":{"server":"b"},"custom_identifier":{"name":"%LONG%"}}}""", true, "R2")]
+    [InlineData("""{"system":{"rtc":{"ntp_server":"a"},"icmp":{"server":"b"}},"connectivity":{"LTE":{"apn_context":{"apn":"%LONG%"}}}}""", true, "R2")]
     [InlineData("not json", false, "R5.1")]
     public void Validation_RulesDecideIsValid(string json, bool valid, string rule)
     {

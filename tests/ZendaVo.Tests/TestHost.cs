@@ -1,18 +1,15 @@
 using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using ZendaVo.Infrastructure;
-using ZendaVo.Application.Services;
 using ZendaVo.Infrastructure.Data;
-using ZendaVo.Presentation.Avalonia.Services;
-using ZendaVo.Presentation.Avalonia.ViewModels;
+using ZendaVo.Presentation.Avalonia;
 
 // The simulated devices keep their pairing on disk, so tests run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ZendaVo.Tests;
 
-/// <summary>The services as AddInfrastructure joins them, over a fresh migrated SQLite file.</summary>
+/// <summary>The services as the app joins them (App.ConfigureServices), over a fresh migrated app.db.</summary>
 public sealed class TestHost : IDisposable
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "zendavo-tests-" + Guid.NewGuid().ToString("N"));
@@ -38,27 +35,10 @@ public sealed class TestHost : IDisposable
     {
         Directory.CreateDirectory(Dir);
         var services = new ServiceCollection();
-        services.AddInfrastructure($"Data Source={Path.Combine(Dir, "app.db")}");
-        AddPresentation(services);
+        App.ConfigureServices(services, Dir);
         Provider = services.BuildServiceProvider();
         Scope = Provider.CreateScope();
         Get<AppDbContext>().Database.Migrate();
-    }
-
-    /// <summary>The view models and Avalonia services as App.ConfigureServices registers them.</summary>
-    public static void AddPresentation(IServiceCollection services)
-    {
-        services.AddSingleton<IThemeService, AvaloniaThemeService>();
-        services.AddSingleton<ILocalizationService, AvaloniaLocalizationService>();
-        services.AddTransient<LoginViewModel>();
-        services.AddTransient<TemplateListViewModel>();
-        services.AddTransient<TemplateEditorViewModel>();
-        services.AddTransient<GenerationWizardViewModel>();
-        services.AddTransient<DeviceProvisioningViewModel>();
-        services.AddTransient<SettingsViewModel>();
-        services.AddTransient<ValidationFileViewModel>();
-        services.AddTransient<RecoveryViewModel>();
-        services.AddTransient<MainWindowViewModel>();
     }
 
     public T Get<T>() where T : notnull => Scope.ServiceProvider.GetRequiredService<T>();

@@ -151,7 +151,7 @@ namespace ZendaVo.Infrastructure.Services
             CheckMaxLen(root, "system.custom_identifier.location", 256, result);
             CheckMaxLen(root, "system.rtc.ntp_server", 64, result);
             CheckMaxLen(root, "system.icmp.server", 64, result);
-            CheckMaxLen(root, "connectivity.lte.apn_context.apn", 64, result);
+            CheckMaxLen(root, "connectivity.LTE.apn_context.apn", 64, result);
             CheckMaxLen(root, "connectivity.mqtt.hostname", 128, result);
             CheckMaxLen(root, "connectivity.mqtt.client_id", 64, result);
             CheckMaxLen(root, "connectivity.vpn.endpoint", 255, result);
