@@ -47,5 +47,6 @@ public sealed class TestHost : IDisposable
     {
         Scope.Dispose();
         Provider.Dispose();
+        Directory.Delete(Dir, true);
     }
 }
