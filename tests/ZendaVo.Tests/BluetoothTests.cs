@@ -29,6 +29,8 @@ public class BluetoothTests
     {
         using var host = new TestHost();
         var ble = host.Get<IBluetoothService>();
+        var received = Path.Combine(TestHost.Root, "sim", "C0_FF_EE_00_00_01");
+        if (Directory.Exists(received)) Directory.Delete(received, true);
         var conf = Path.Combine(host.Dir, "conf.json");
         var key = Path.Combine(host.Dir, "vpn.key");
         await File.WriteAllTextAsync(conf, new string('c', 500));
@@ -42,7 +44,6 @@ public class BluetoothTests
         var result = await ble.WriteMultipleFilesAsync(PinDevice, [(key, 6), (conf, 1)], true, Answering("", events));
         Assert.True(result.Success, result.Message);
 
-        var received = Path.Combine(TestHost.Root, "sim", "C0_FF_EE_00_00_01");
         Assert.Equal(new string('c', 500), await File.ReadAllTextAsync(Path.Combine(received, "conf.json")));
         Assert.Equal(["FILE 6 vpn.key 3", "FILE 1 conf.json 500", "RESTART"], await File.ReadAllLinesAsync(Path.Combine(received, "received.log")));
         await Task.Delay(100);
