@@ -1,4 +1,5 @@
 using ICSharpCode.SharpZipLib.Zip;
+using Microsoft.EntityFrameworkCore;
 using ZendaVo.Application.DTOs.Auth;
 using ZendaVo.Application.DTOs.Devices;
 using ZendaVo.Application.DTOs.Templates;
@@ -30,7 +31,7 @@ public class ViewModelTests
     }
 
     [Fact]
-    public async Task Login_WrongPasswordShowsMessage_RightOneSignsIn()
+    public async Task Login_WrongPasswordAndDisabledUserShowMessages_RightOneSignsIn()
     {
         using var host = new TestHost();
         var vm = host.Get<LoginViewModel>();
@@ -46,6 +47,13 @@ public class ViewModelTests
         await vm.LoginCommand.ExecuteAsync(null);
         Assert.Equal(1, signedIn!.Id);
         Assert.Empty(vm.Password);
+
+        var db = host.Get<AppDbContext>();
+        (await db.Users.SingleAsync()).IsActive = false;
+        await db.SaveChangesAsync();
+        vm.Password = "Admin1234!";
+        await vm.LoginCommand.ExecuteAsync(null);
+        Assert.Equal("User is disabled", vm.ErrorMessage);
     }
 
     [Fact]
@@ -115,8 +123,17 @@ public class ViewModelTests
         vm.NextStepCommand.Execute(null);
         vm.SharedSections.SelectMany(s => s.Parameters).Single(p => p.JsonPath == "system.icmp.server").DefaultValue = "9.9.9.9";
         vm.NextStepCommand.Execute(null);
-        vm.PersonalizeDevice = vm.WizardDevices[1];
-        vm.PersonalizableGroups.SelectMany(g => g.Parameters).Single(p => p.JsonPath == "system.runtime.max_runtime_hours").DefaultValue = "40";
+        void SetMaxHours(int device, string value)
+        {
+            vm.PersonalizeDevice = vm.WizardDevices[device];
+            vm.PersonalizableGroups.SelectMany(g => g.Parameters).Single(p => p.JsonPath == "system.runtime.max_runtime_hours").DefaultValue = value;
+        }
+        SetMaxHours(0, "99");
+        SetMaxHours(1, "40");
+        vm.NextStepCommand.Execute(null);
+        Assert.True(vm.IsStep4);
+        Assert.Contains("Uno: ", vm.ErrorMessage);
+        SetMaxHours(0, "24");
         vm.NextStepCommand.Execute(null);
         vm.ExportPath = host.Dir;
         await vm.GenerateCommand.ExecuteAsync(null);
@@ -194,7 +211,7 @@ public class ViewModelTests
     }
 
     [Fact]
-    public async Task ValidateFile_ReportsRuleIds_ClearsAndRefusesNoFile()
+    public async Task ValidateFile_ReportsRuleIds_ShowsFailure_ClearsAndRefusesNoFile()
     {
         using var host = new TestHost();
         var vm = host.Get<ValidationFileViewModel>();
@@ -207,6 +224,12 @@ public class ViewModelTests
         await vm.ValidateCommand.ExecuteAsync(null);
         Assert.False(vm.IsResultValid);
         Assert.Equal(["R1.1", "R4.1"], vm.ValidationIssues.Select(i => i.RuleId));
+
+        vm.FilePath = Path.Combine(host.Dir, "typed.json");
+        Assert.Empty(vm.ValidationIssues);
+        await File.WriteAllTextAsync(vm.FilePath, """{"system":{"rtc":{"ntp_server":123}}}""");
+        await vm.ValidateCommand.ExecuteAsync(null);
+        Assert.NotEmpty(vm.ErrorMessage);
 
         vm.ClearAllCommand.Execute(null);
         Assert.True(vm.IsEmptyState && vm.ValidationIssues.Count == 0);

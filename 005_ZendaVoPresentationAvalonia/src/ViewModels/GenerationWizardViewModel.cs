@@ -126,7 +126,6 @@ public partial class GenerationWizardViewModel : ViewModelBase
         _ = LoadAsync();
     }
 
-    [RelayCommand]
     public async Task LoadAsync()
     {
         IsBusy = true;
@@ -167,14 +166,22 @@ public partial class GenerationWizardViewModel : ViewModelBase
             foreach (var s in BuildSections(SelectedTemplate!))
                 SharedSections.Add(s);
         }
+        var invalid = CurrentStep switch
+        {
+            3 => SharedSections.SelectMany(s => s.Parameters).Where(p => !p.IsValueValid).Select(p => p.DisplayName).ToList(),
+            4 => WizardDevices.Where(d => _deviceGroups.ContainsKey(d.Id))
+                .SelectMany(d => _deviceGroups[d.Id].SelectMany(g => g.Parameters).Where(p => !p.IsValueValid)
+                    .Select(p => $"{d.Name}: {p.DisplayName}"))
+                .ToList(),
+            _ => []
+        };
+        if (invalid.Count > 0)
+        {
+            ErrorMessage = "Valores inválidos: " + string.Join(", ", invalid);
+            return;
+        }
         if (CurrentStep == 3)
         {
-            var invalid = SharedSections.SelectMany(s => s.Parameters).Where(p => !p.IsValueValid).ToList();
-            if (invalid.Count > 0)
-            {
-                ErrorMessage = "Valores inválidos: " + string.Join(", ", invalid.Select(p => p.DisplayName));
-                return;
-            }
             PersonalizeDevice = null;
             PersonalizeDevice = WizardDevices.FirstOrDefault();
         }

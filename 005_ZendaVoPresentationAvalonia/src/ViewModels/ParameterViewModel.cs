@@ -327,12 +327,12 @@ public partial class ParameterViewModel : ObservableObject
 
     private bool ValidateValueAgainstConstraints()
     {
-        if (ParameterType is not (ParameterType.Integer or ParameterType.Float))
+        if (ParameterType is not (ParameterType.Integer or ParameterType.Long or ParameterType.Float))
             return true;
         if (string.IsNullOrWhiteSpace(DefaultValue))
             return true;
 
-        // Both Integer and Float values are parsed as long, so "2.5" fails.
+        // Integer, Long and Float values are all parsed as long, so "2.5" fails.
         if (!long.TryParse(DefaultValue, out var val))
             return false;
 

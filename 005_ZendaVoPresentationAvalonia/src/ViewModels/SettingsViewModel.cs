@@ -121,9 +121,19 @@ public partial class SettingsViewModel : ViewModelBase
             ErrorMessage = "El nombre de usuario es obligatorio (máximo 64 caracteres).";
         else if (string.IsNullOrWhiteSpace(NewPassword) || NewPassword != ConfirmPassword)
             ErrorMessage = "La contraseña es obligatoria y debe coincidir con su confirmación.";
-        else if (await _authService.UpdateCredentialsAsync(_currentUser.UserId, NewUsername.Trim(), NewPassword))
-            CredentialsSaved?.Invoke(this, EventArgs.Empty);
         else
-            ErrorMessage = "No se pudieron actualizar las credenciales.";
+        {
+            try
+            {
+                if (await _authService.UpdateCredentialsAsync(_currentUser.UserId, NewUsername.Trim(), NewPassword))
+                    CredentialsSaved?.Invoke(this, EventArgs.Empty);
+                else
+                    ErrorMessage = "No se pudieron actualizar las credenciales.";
+            }
+            catch (Exception ex)
+            {
+                ErrorMessage = ex.Message;
+            }
+        }
     }
 }

@@ -62,6 +62,10 @@ public partial class ValidationFileViewModel : ViewModelBase
             OnPropertyChanged(nameof(IsResultValid));
             OnPropertyChanged(nameof(HasIssues));
         }
+        catch (Exception ex)
+        {
+            ErrorMessage = ex.Message;
+        }
         finally
         {
             IsBusy = false;
@@ -80,5 +84,10 @@ public partial class ValidationFileViewModel : ViewModelBase
         OnPropertyChanged(nameof(HasIssues));
     }
 
-    partial void OnFilePathChanged(string value) => HasResult = false;
+    partial void OnFilePathChanged(string value)
+    {
+        HasResult = false;
+        ValidationIssues.Clear();
+        OnPropertyChanged(nameof(HasIssues));
+    }
 }

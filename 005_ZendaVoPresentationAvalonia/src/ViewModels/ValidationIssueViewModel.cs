@@ -16,6 +16,8 @@ public class ValidationIssueViewModel
     public string RuleId { get; }
     public string Field { get; }
     public string Message { get; }
+    /// <summary>Rule id and field, the heading of an issue card.</summary>
+    public string Title => $"{RuleId} · {Field}";
     public bool IsError { get; }
     public bool IsWarning => !IsError;
 }

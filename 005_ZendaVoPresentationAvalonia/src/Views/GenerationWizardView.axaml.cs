@@ -1,5 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
@@ -7,6 +9,7 @@ using Avalonia.Threading;
 using ZendaVo.Application.DTOs.Devices;
 using ZendaVo.Application.DTOs.Generation;
 using ZendaVo.Application.DTOs.Templates;
+using ZendaVo.Application.DTOs.Validation;
 using ZendaVo.Presentation.Avalonia.ViewModels;
 using System;
 
@@ -25,9 +28,21 @@ public partial class GenerationWizardView : UserControl
         DeviceGroupsList.ItemTemplate = new FuncDataTemplate<PersonalizableGroupViewModel>((_, _) => (Control)XamlClosure_2.Build_7(null!));
         ResultsList.ItemTemplate = new FuncDataTemplate<GenerationResult>((_, _) => new StackPanel
         {
-            Children = { (Control)XamlClosure_2.Build_4(null!), (Control)XamlClosure_2.Build_5(null!) }
+            Children =
+            {
+                (Control)XamlClosure_2.Build_4(null!), (Control)XamlClosure_2.Build_5(null!),
+                new ItemsControl
+                {
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("Validation.Issues") { Converter = IssueCards },
+                    ItemTemplate = new FuncDataTemplate<ValidationIssueViewModel>((_, _) => (Control)XamlClosure_2.Build_3(null!))
+                }
+            }
         });
     }
+
+    /// <summary>A result's validation issues as the error and warning cards bind them.</summary>
+    private static readonly IValueConverter IssueCards = new FuncValueConverter<IEnumerable<ValidationIssue>?, List<ValidationIssueViewModel>?>(
+        issues => issues?.Select(i => new ValidationIssueViewModel(i)).ToList());
 
     protected override void OnDataContextChanged(EventArgs e)
     {
@@ -60,7 +75,7 @@ public partial class GenerationWizardView : UserControl
             UpdateVisualState(vm);
     }
 
-    /// <summary>The "generating" class dims the wizard and shows the wait cursor during a run.</summary>
+    /// <summary>The "generating" class shows the wait cursor during a run.</summary>
     private void UpdateVisualState(GenerationWizardViewModel vm) => Classes.Set("generating", vm.IsGenerating);
 
     private async void OnCopyToClipboard(object? sender, string text)
