@@ -85,7 +85,7 @@ public partial class GenerationWizardView : UserControl
         optionBox.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedEnumOption"));
         optionBox.Bind(InputElement.IsEnabledProperty, new Binding("!IsReadOnly"));
         optionBox.Bind(Visual.IsVisibleProperty, new Binding("IsEnumType"));
-        // Each option is rendered by BuildEnumOptionItem; the option and scope arguments are
+        // Each option is rendered by BuildValueText; the option and scope arguments are
         // unused here, so the item relies on its inherited DataContext.
         optionBox.ItemTemplate = new FuncDataTemplate<EnumOption>((option, scope) => BuildValueText());
         field.Children.Add(optionBox);
@@ -108,8 +108,6 @@ public partial class GenerationWizardView : UserControl
             Margin = new Thickness(0, 4, 0, 4)
         };
         customApnInfo.Bind(TextBlock.TextProperty, customApnInfo.GetResourceObservable("TemplateEditor.CustomApnInfo"));
-        // The hint has its own visibility flag, separate from ShowCustomApn, so it can be shown or
-        // hidden independently of the APN box.
         customApnInfo.Bind(Visual.IsVisibleProperty, new Binding("IsCustomApnSelected"));
         field.Children.Add(customApnInfo);
 

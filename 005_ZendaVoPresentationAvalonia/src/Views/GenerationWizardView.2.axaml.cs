@@ -50,7 +50,7 @@ public partial class GenerationWizardView : UserControl
                 Margin = new Thickness(12, 0, 12, 0)
             };
             Grid.SetColumn(badgeText, 1);
-            // A StatusBadge of 3 shows as "v3".
+            // A Version of 3 shows as "v3".
             badgeText.Bind(TextBlock.TextProperty, new Binding("Version") { StringFormat = "v{0}" });
             grid.Children.Add(badgeText);
 
@@ -61,8 +61,7 @@ public partial class GenerationWizardView : UserControl
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(detailText, 2);
-            // The day and month pattern only applies when BadgeDetail is a date value, and the
-            // month name follows the current culture.
+            // The month name of UpdatedAt follows the current culture.
             detailText.Bind(TextBlock.TextProperty, new Binding("UpdatedAt") { StringFormat = "{0:dd MMM yyyy}" });
             grid.Children.Add(detailText);
 
@@ -83,12 +82,12 @@ public partial class GenerationWizardView : UserControl
             panel.Children.Add(labelText);
 
             var numberText = new TextBlock();
-            // A BatchNumber of 4 shows as "(N°4)".
+            // A Number of 4 shows as "(N°4)".
             numberText.Bind(TextBlock.TextProperty, new Binding("Number") { StringFormat = "(N°{0})" });
             numberText.Opacity = 0.6;
             numberText.FontSize = 11;
             numberText.VerticalAlignment = VerticalAlignment.Center;
-            // The same BatchNumber drives visibility, so a zero or negative number is never shown.
+            // The same Number drives visibility, so a zero or negative number is never shown.
             numberText.Bind(Visual.IsVisibleProperty, new Binding("Number") { Converter = NumberConverters.IsPositive });
             panel.Children.Add(numberText);
 

@@ -98,7 +98,7 @@ public partial class GenerationWizardView : UserControl
         }
 
         /// <summary>
-        /// Builds the card for an entry that passed, shown only while IsValid is true.
+        /// Builds the card for an entry that passed, shown only while Success is true.
         /// </summary>
         public static object Build_4(IServiceProvider serviceProvider)
         {

@@ -33,8 +33,8 @@ public partial class GenerationWizardView : UserControl
                 BorderThickness = new Thickness(3, 0, 0, 0),
                 BorderBrush = new ImmutableSolidColorBrush(0xFFE57373)
             };
-            // The "!" prefix negates the bound value, so the card is shown only while IsGenerating
-            // is false and disappears for the whole generation run.
+            // The "!" prefix negates the bound value, so the card is shown only for a result that
+            // did not succeed.
             card.Bind(Visual.IsVisibleProperty, new Binding("!Success"));
 
             var content = new StackPanel { Spacing = 2 };
@@ -145,8 +145,7 @@ public partial class GenerationWizardView : UserControl
             var parameters = new ItemsControl();
             parameters.Bind(ItemsControl.ItemsSourceProperty, new Binding("Parameters"));
             parameters.Bind(Visual.OpacityProperty, new Binding("GroupOpacity"));
-            // Each parameter item is typed as ParameterViewModel and is built by Build_8 with the
-            // same service provider.
+            // Each parameter item is typed as ParameterViewModel and is built by BuildFieldItem.
             parameters.ItemTemplate = new FuncDataTemplate<ViewModels.ParameterViewModel>(
                 (_, _) => BuildFieldItem());
             panel.Children.Add(parameters);

@@ -9,7 +9,7 @@ namespace ZendaVo.Presentation.Avalonia.Views;
 public partial class GenerationWizardView : UserControl
 {
     /// <summary>
-    /// Binds to "DisplayName" on whatever DataContext the TextBlock inherits, so the path resolves
+    /// Binds to "Display" on whatever DataContext the TextBlock inherits, so the path resolves
     /// only at runtime; a renamed property leaves the text empty without a compile error.
     /// </summary>
     private static Control BuildValueText()
@@ -29,7 +29,7 @@ public partial class GenerationWizardView : UserControl
         items.Bind(ItemsControl.ItemsSourceProperty, new Binding("Parameters"));
         items.Margin = new Thickness(0, 4, 0, 0);
         items.Bind(Visual.OpacityProperty, new Binding("Opacity"));
-        // Each item is built fresh from BuildParameterItem; the lambda ignores the
+        // Each item is built fresh from BuildFieldItem; the lambda ignores the
         // ParameterViewModel, so item content comes from bindings against the item's DataContext.
         items.ItemTemplate = new FuncDataTemplate<ParameterViewModel>((parameter, scope) => BuildFieldItem());
 
