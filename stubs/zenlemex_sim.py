@@ -4,7 +4,8 @@ This is not the device firmware. The devices are listed in a JSON file (ZENLEMEX
 default: devices.json beside this file): address, name, rssi, uuids and either "pin" (the PIN the
 device asks for) or "passkey" (a code it shows for confirmation). Each device keeps its state under
 ZENLEMEX_SIM_DIR (default ~/zenlemex-sim)/<address>: a "paired" marker, the files it received and
-received.log, one line per file or restart.
+received.log, one line per file or restart. A "powered_off" marker in ZENLEMEX_SIM_DIR says the
+adapter is off.
 """
 import json
 import os
@@ -23,7 +24,7 @@ def find(address):
     return next((d for d in devices() if d["address"].upper() == address.upper()), None)
 
 
-def folder(address):
+def folder(address=""):
     root = os.environ.get("ZENLEMEX_SIM_DIR") or os.path.join(os.path.expanduser("~"), "zenlemex-sim")
     path = os.path.join(root, address.upper().replace(":", "_"))
     os.makedirs(path, exist_ok=True)
@@ -39,8 +40,19 @@ def is_paired(address):
 
 
 def set_paired(address, paired):
-    marker = os.path.join(folder(address), "paired")
-    if paired:
+    set_marker(os.path.join(folder(address), "paired"), paired)
+
+
+def powered():
+    return not os.path.exists(os.path.join(folder(), "powered_off"))
+
+
+def set_powered(on):
+    set_marker(os.path.join(folder(), "powered_off"), not on)
+
+
+def set_marker(marker, present):
+    if present:
         open(marker, "w").close()
     elif os.path.exists(marker):
         os.remove(marker)

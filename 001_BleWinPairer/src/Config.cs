@@ -9,6 +9,8 @@ namespace BleWinPairer;
 static class Config
 {
 	public static readonly Guid ServiceUuid = Guid.Parse("00000001-d551-4b67-b495-71402ca5b0fb");
+	/// <summary>Also advertised by ZenleMex devices, as LinuxBluetoothService accepts it.</summary>
+	public static readonly Guid AdvertisementUuid = Guid.Parse("10e97758-c20f-3da6-914b-d84e137c2a9f");
 	public static readonly Guid FileCharacteristicUuid = Guid.Parse("00000002-d551-4b67-b495-71402ca5b0fb");
 	public const int ChunkSize = 180;
 	public const int ConnectAttempts = 3;

@@ -11,7 +11,7 @@ namespace BleWinPairer;
 
 /// <summary>
 /// Usage: check | scan &lt;seconds&gt; | pair &lt;address&gt; | unpair &lt;address&gt; | reset |
-/// restart &lt;address&gt; | write &lt;address&gt; &lt;files.json&gt; &lt;restart 0|1&gt;.
+/// write &lt;address&gt; &lt;files.json&gt; &lt;restart 0|1&gt;.
 /// Every command ends with a "done" event and exit code 0, or an "error" event and exit code 1.
 /// </summary>
 static class Program
@@ -27,7 +27,6 @@ static class Program
 				"pair" => await PairAsync(await OpenAsync(args[1])),
 				"unpair" => await UnpairAsync(await OpenAsync(args[1])),
 				"reset" => await ResetAsync(),
-				"restart" => await WriteAsync(await OpenAsync(args[1]), [], true),
 				"write" => await WriteAsync(await OpenAsync(args[1]),
 					JsonSerializer.Deserialize<List<FileEntry>>(File.ReadAllText(args[2]))!, args[3] == "1"),
 				_ => throw new ArgumentException($"Unknown command '{args[0]}'")
@@ -60,7 +59,7 @@ static class Program
 		var watcher = new BluetoothLEAdvertisementWatcher { ScanningMode = BluetoothLEScanningMode.Active };
 		watcher.Received += (_, e) =>
 		{
-			if (!e.Advertisement.ServiceUuids.Contains(ServiceUuid)) return;
+			if (!e.Advertisement.ServiceUuids.Contains(ServiceUuid) && !e.Advertisement.ServiceUuids.Contains(AdvertisementUuid)) return;
 			lock (seen)
 				if (seen.Add(e.BluetoothAddress))
 					Emit("device", p: e.RawSignalStrengthInDBm, m: $"{FormatAddress(e.BluetoothAddress)}|{e.Advertisement.LocalName}");
@@ -170,30 +169,44 @@ static class Program
 
 		for (var i = 0; i < files.Count; i++)
 		{
-			var data = File.ReadAllBytes(files[i].path);
-			Emit("file_start", i);
-			for (var attempt = 1; ; attempt++)
+			try
 			{
-				try
+				var data = File.ReadAllBytes(files[i].path);
+				Emit("file_start", i);
+				await SendAsync(target, Encoding.UTF8.GetBytes($"FILE {files[i].fncode} {data.Length} {files[i].device_filename}\n"), i);
+				for (var offset = 0; offset < data.Length; offset += ChunkSize)
 				{
-					await SendAsync(target, Encoding.UTF8.GetBytes($"FILE {files[i].fncode} {data.Length} {files[i].device_filename}\n"));
-					for (var offset = 0; offset < data.Length; offset += ChunkSize)
-					{
-						await SendAsync(target, data.Skip(offset).Take(ChunkSize).ToArray());
-						Emit("progress", i, Math.Min(100, (offset + ChunkSize) * 100 / data.Length));
-					}
-					break;
+					await SendAsync(target, data.Skip(offset).Take(ChunkSize).ToArray(), i);
+					Emit("progress", i, Math.Min(100, (offset + ChunkSize) * 100 / data.Length));
 				}
-				catch (Exception) when (attempt < ConnectAttempts)
-				{
-					Emit("file_retry", i);
-				}
+			}
+			catch (Exception ex)
+			{
+				Emit("error", i, m: ex.Message);
+				return false;
 			}
 			Emit("file_done", i);
 		}
 		if (restart)
 			await SendAsync(target, Encoding.UTF8.GetBytes("RESTART\n"));
 		return true;
+	}
+
+	/// <summary>A write of file <paramref name="file"/> that fails is tried again, up to ConnectAttempts in all.</summary>
+	static async Task SendAsync(GattCharacteristic target, byte[] bytes, int file)
+	{
+		for (var attempt = 1; ; attempt++)
+		{
+			try
+			{
+				await SendAsync(target, bytes);
+				return;
+			}
+			catch (Exception) when (attempt < ConnectAttempts)
+			{
+				Emit("file_retry", file);
+			}
+		}
 	}
 
 	static async Task SendAsync(GattCharacteristic target, byte[] bytes)

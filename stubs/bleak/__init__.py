@@ -29,6 +29,8 @@ class BleakScanner:
     @staticmethod
     async def discover(timeout=5.0, return_adv=False, **kwargs):
         await asyncio.sleep(min(timeout, 1.0))
+        if not sim.powered():
+            raise BleakError("Bluetooth adapter is powered off")
         found = {}
         for d in sim.devices():
             device = BLEDevice(d["address"], d.get("name"))
@@ -44,7 +46,7 @@ class BleakClient:
 
     async def connect(self, **kwargs):
         device = sim.find(self.address)
-        if device is None:
+        if device is None or not sim.powered():
             raise BleakError("Device with address %s was not found." % self.address)
         if sim.needs_pairing(device) and not sim.is_paired(self.address):
             raise BleakError("Insufficient authentication: %s is not paired" % self.address)

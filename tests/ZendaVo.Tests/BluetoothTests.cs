@@ -8,10 +8,11 @@ public class BluetoothTests
 {
     private const string PinDevice = "C0:FF:EE:00:00:01";
 
-    private static Progress<BluetoothTransferEvent> Answering(string answer, List<BluetoothTransferEvent>? seen = null)
+    /// <summary>Answers a PIN prompt; <paramref name="seen"/> completes once an event matches <paramref name="awaited"/>.</summary>
+    private static Progress<BluetoothTransferEvent> Answering(string answer, Func<BluetoothTransferEvent, bool>? awaited = null, TaskCompletionSource? seen = null)
         => new(e =>
         {
-            lock (seen ?? []) seen?.Add(e);
+            if (awaited?.Invoke(e) == true) seen!.TrySetResult();
             if (e.EventType == BluetoothTransferEvent.PinRequired) File.WriteAllText(e.Message!, answer);
         });
 
@@ -40,14 +41,21 @@ public class BluetoothTests
         Assert.False((await ble.WriteMultipleFilesAsync(PinDevice, [(conf, 1)])).Success);
 
         Assert.True((await ble.ConnectAndVerifyAsync(PinDevice, Answering("123456"))).Success);
-        var events = new List<BluetoothTransferEvent>();
-        var result = await ble.WriteMultipleFilesAsync(PinDevice, [(key, 6), (conf, 1)], true, Answering("", events));
+        // A failed write leaves the device paired; pairing again goes through without a PIN.
+        var fileError = new TaskCompletionSource();
+        Assert.False((await ble.WriteMultipleFilesAsync(PinDevice, [(Path.Combine(host.Dir, "missing.pem"), 3)], true,
+            Answering("", e => e.EventType == "error" && e.FileIndex == 0, fileError))).Success);
+        await fileError.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.True((await ble.ConnectAndVerifyAsync(PinDevice, Answering("000000"))).Success);
+
+        var lastFileDone = new TaskCompletionSource();
+        var result = await ble.WriteMultipleFilesAsync(PinDevice, [(key, 6), (conf, 1)], true,
+            Answering("", e => e.EventType == "file_done" && e.FileIndex == 1, lastFileDone));
         Assert.True(result.Success, result.Message);
 
         Assert.Equal(new string('c', 500), await File.ReadAllTextAsync(Path.Combine(received, "conf.json")));
         Assert.Equal(["FILE 6 vpn.key 3", "FILE 1 conf.json 500", "RESTART"], await File.ReadAllLinesAsync(Path.Combine(received, "received.log")));
-        await Task.Delay(100);
-        lock (events) Assert.Contains(events, e => e.EventType == "file_done" && e.FileIndex == 1);
+        await lastFileDone.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.True(await ble.UnpairDeviceAsync(PinDevice));
     }
 }

@@ -7,8 +7,8 @@ namespace ZendaVo.Infrastructure.Services.Bluetooth;
 /// <summary>
 /// Bluetooth LE on Windows through the BleWinPairer helper (001), which sits next to the
 /// application and prints the JSON line events described on <see cref="BluetoothServiceBase"/>.
-/// The write pairs on its own when the device asks for it, so events such as "pairing",
-/// "paired", "pin_required" and "log" may come before the file events.
+/// The write pairs first when the device is not paired yet, so "pairing", "paired" and
+/// "pin_required" events may come before the file events.
 /// </summary>
 public class WindowsBluetoothService : BluetoothServiceBase
 {
@@ -55,12 +55,6 @@ public class WindowsBluetoothService : BluetoothServiceBase
 
     public override async Task<bool> ResetBluetoothAdapterAsync(CancellationToken cancellationToken = default)
         => (await RunHelperAsync("ResetBluetoothAdapterAsync", null, cancellationToken, "reset")).Success;
-
-    public override Task<BluetoothWriteResult> RestartDeviceAsync(
-        string deviceId,
-        IProgress<BluetoothTransferEvent>? progress = null,
-        CancellationToken cancellationToken = default)
-        => RunHelperAsync("RestartDeviceAsync", progress, cancellationToken, "restart", deviceId);
 
     /// <summary>The file list goes to the helper as a JSON file of FileEntry objects.</summary>
     public override async Task<BluetoothWriteResult> WriteMultipleFilesAsync(
