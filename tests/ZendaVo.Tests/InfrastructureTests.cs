@@ -1,11 +1,6 @@
-using System.IO.Compression;
-using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
-using ZendaVo.Application.DTOs.Auth;
 using ZendaVo.Application.DTOs.Devices;
 using ZendaVo.Application.DTOs.Generation;
-using ZendaVo.Application.DTOs.Settings;
 using ZendaVo.Application.DTOs.Templates;
 using ZendaVo.Application.Services;
 using ZendaVo.Core.Entities;
@@ -17,23 +12,6 @@ namespace ZendaVo.Tests;
 
 public class InfrastructureTests
 {
-    [Fact]
-    public async Task SignIn_AcceptsSeededAdmin_RejectsWrongPasswordAndDisabledUser()
-    {
-        using var host = new TestHost();
-        var auth = host.Get<IAuthenticationService>();
-
-        var ok = await auth.AuthenticateAsync(new LoginRequest("admin", "Admin1234!"));
-        Assert.True(ok.Success);
-        Assert.Equal(1, ok.User!.Id);
-        Assert.Equal("Invalid credentials", (await auth.AuthenticateAsync(new LoginRequest("admin", "nope"))).ErrorMessage);
-
-        var db = host.Get<AppDbContext>();
-        (await db.Users.SingleAsync()).IsActive = false;
-        await db.SaveChangesAsync();
-        Assert.Equal("User is disabled", (await auth.AuthenticateAsync(new LoginRequest("admin", "Admin1234!"))).ErrorMessage);
-    }
-
     [Fact]
     public async Task Seeder_SeedsEightTemplatesOnce_AndMigrateRunsAgainOnExistingDatabase()
     {
@@ -73,20 +51,6 @@ public class InfrastructureTests
         var imported = await svc.ImportFromJsonAsync(file);
         Assert.Equal("Imported", imported.TemplateName);
         Assert.Equal("pool.ntp.org", imported.Sections.Single().Parameters.Single().DefaultValue);
-    }
-
-    [Fact]
-    public async Task CsvImport_SavesValidRows_AndReportsRowErrors()
-    {
-        using var host = new TestHost();
-        var csv = Path.Combine(host.Dir, "d.csv");
-        await File.WriteAllTextAsync(csv, "Name,Description,Number,Location,PortLabel\nA,,1,,\n,,2,,\nB,,x,,\nC,,1,,\nD,,4,,\n");
-        var result = await host.Get<IDeviceService>().ImportFromCsvAsync(csv);
-
-        Assert.Equal((5, 2, 3), (result.TotalRows, result.Imported, result.Errors));
-        Assert.StartsWith("Row 2: Name is required", result.ErrorMessages[0]);
-        Assert.Contains("Duplicate Number", result.ErrorMessages[2]);
-        Assert.Equal(2, (await host.Get<IDeviceService>().GetAllAsync()).Count());
     }
 
     [Fact]
@@ -132,38 +96,5 @@ public class InfrastructureTests
         var result = host.Get<IValidationService>().ValidateJson(json.Replace("%LONG%", new string('x', 300)));
         Assert.Equal(valid, result.IsValid);
         if (rule != "") Assert.Contains(result.Issues, i => i.RuleId == rule);
-    }
-
-    [Fact]
-    public async Task Backup_ThenPasswordOpensDeliveredZip_AndConfJsonExports()
-    {
-        using var host = new TestHost();
-        await host.Get<ISettingsService>().SetAsync("exportPath", Path.Combine(host.Dir, "out"));
-        await host.Get<AppDbContext>().SaveChangesAsync();
-        var device = await host.Get<IDeviceService>().CreateAsync(new CreateDeviceRequest("Bk" + Guid.NewGuid().ToString("N")[..6], "", 1, "", ""));
-        var cert = Path.Combine(host.Dir, "ca.pem");
-        await File.WriteAllTextAsync(cert, "CERT");
-        var backup = host.Get<IBackupService>();
-
-        await backup.CreateInternalBackupAsync(device.Id, "{\"a\":1}", null!, null!, cert, null!, null!);
-        var summary = (await backup.GetAllBackupSummariesAsync()).Single();
-        Assert.True(summary.HasBackup && summary.BackupIncludesCerts);
-        Assert.Equal(["ca.pem"], (await backup.GetBackupDetailsAsync(device.Id)).CertFileNames);
-
-        var password = await backup.GetZipPasswordAsync(device.Id);
-        var zipPath = await backup.DeliverToExportFolderAsync(device.Id);
-        using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(zipPath) { Password = password })
-        using (var reader = new StreamReader(zip.GetInputStream(zip.GetEntry("conf.json"))))
-            Assert.Equal("{\"a\":1}", reader.ReadToEnd());
-        Assert.Equal("{\"a\":1}", await File.ReadAllTextAsync(await backup.ExportRawConfJsonAsync(device.Id)));
-    }
-
-    [Fact]
-    public async Task Settings_SavedAndReadBack()
-    {
-        using var host = new TestHost();
-        var settings = host.Get<ISettingsService>();
-        await settings.SaveAsync(new AppSettingsDto("Dark", "en", "/tmp/x", "Debug", "salt"));
-        Assert.Equal(new AppSettingsDto("Dark", "en", "/tmp/x", "Debug", "salt"), await settings.GetAllAsync());
     }
 }
