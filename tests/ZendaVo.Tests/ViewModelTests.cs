@@ -236,7 +236,7 @@ public class ViewModelTests
     }
 
     [Fact]
-    public async Task Settings_KeepsChoices_AndNewCredentialsSignOutAndSignIn()
+    public async Task Settings_KeepsChoices_RefusedCredentialsShowMessage_NewOnesSignOutAndSignIn()
     {
         using var host = await SignedInAsync();
         var vm = host.Get<SettingsViewModel>();
@@ -249,7 +249,10 @@ public class ViewModelTests
         var settings = await host.Get<ISettingsService>().GetAllAsync();
         Assert.Equal(("Dark", "/srv/export"), (settings.Theme, settings.ExportPath));
 
-        foreach (var refused in new[] { "", new string('u', 65) })
+        var db = host.Get<AppDbContext>();
+        db.Users.Add(new Core.Entities.User { Username = "tomado" });
+        await db.SaveChangesAsync();
+        foreach (var refused in new[] { "", new string('u', 65), "tomado" })
         {
             vm.NewUsername = refused;
             vm.NewPassword = vm.ConfirmPassword = "x";
@@ -257,6 +260,8 @@ public class ViewModelTests
             Assert.NotEmpty(vm.ErrorMessage);
         }
         Assert.False(signedOut);
+        await vm.SaveCommand.ExecuteAsync(null);
+        Assert.Empty(vm.ErrorMessage);
 
         vm.NewUsername = "operador";
         vm.NewPassword = vm.ConfirmPassword = "Nueva123!";

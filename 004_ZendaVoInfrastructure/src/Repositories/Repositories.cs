@@ -22,7 +22,16 @@ public class UserRepository : IUserRepository
     public async Task UpdateAsync(User user, CancellationToken ct = default)
     {
         _context.Users.Update(user);
-        await _context.SaveChangesAsync(ct);
+        try
+        {
+            await _context.SaveChangesAsync(ct);
+        }
+        catch (DbUpdateException)
+        {
+            // The refused change is dropped, so later saves of the shared context do not repeat it.
+            await _context.Entry(user).ReloadAsync(ct);
+            throw;
+        }
     }
 
     public Task SaveChangesAsync(CancellationToken ct = default) => _context.SaveChangesAsync(ct);

@@ -87,6 +87,7 @@ public partial class ValidationFileViewModel : ViewModelBase
     partial void OnFilePathChanged(string value)
     {
         HasResult = false;
+        ClearError();
         ValidationIssues.Clear();
         OnPropertyChanged(nameof(HasIssues));
     }
