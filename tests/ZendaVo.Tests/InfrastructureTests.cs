@@ -1,4 +1,6 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using ZendaVo.Application.DTOs.Auth;
 using ZendaVo.Application.DTOs.Devices;
 using ZendaVo.Application.DTOs.Generation;
 using ZendaVo.Application.DTOs.Templates;
@@ -6,12 +8,37 @@ using ZendaVo.Application.Services;
 using ZendaVo.Core.Entities;
 using ZendaVo.Core.Exceptions;
 using ZendaVo.Infrastructure.Data;
+using ZendaVo.Presentation.Avalonia;
 using Xunit;
 
 namespace ZendaVo.Tests;
 
 public class InfrastructureTests
 {
+    [Fact]
+    public async Task ResetAdmin_FailsWithoutDatabase_ThenRestoresAdminOfExistingOne()
+    {
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZendaVo");
+        Assert.Equal(1, Program.Main(["--reset-admin"]));
+
+        var services = new ServiceCollection();
+        App.ConfigureServices(services, Directory.CreateDirectory(dir).FullName);
+        using var provider = services.BuildServiceProvider();
+        using (var scope = provider.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
+            db.Database.Migrate();
+            var admin = await db.Users.SingleAsync();
+            (admin.Username, admin.PasswordHash) = ("jefe", BCrypt.Net.BCrypt.HashPassword("otra"));
+            await db.SaveChangesAsync();
+        }
+        Assert.Equal(0, Program.Main(["--reset-admin"]));
+        using (var scope = provider.CreateScope())
+            Assert.True((await scope.ServiceProvider.GetRequiredService<IAuthenticationService>()
+                .AuthenticateAsync(new LoginRequest("admin", "Admin1234!"))).Success);
+        File.Delete(Path.Combine(dir, "app.db"));
+    }
+
     [Fact]
     public async Task Seeder_SeedsEightTemplatesOnce_AndMigrateRunsAgainOnExistingDatabase()
     {
