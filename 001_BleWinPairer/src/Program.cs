@@ -173,10 +173,10 @@ static class Program
 			{
 				var data = File.ReadAllBytes(files[i].path);
 				Emit("file_start", i);
-				await SendAsync(target, Encoding.UTF8.GetBytes($"FILE {files[i].fncode} {data.Length} {files[i].device_filename}\n"), i);
+				await SendWithRetryAsync(target, Encoding.UTF8.GetBytes($"FILE {files[i].fncode} {data.Length} {files[i].device_filename}\n"), i);
 				for (var offset = 0; offset < data.Length; offset += ChunkSize)
 				{
-					await SendAsync(target, data.Skip(offset).Take(ChunkSize).ToArray(), i);
+					await SendWithRetryAsync(target, data.Skip(offset).Take(ChunkSize).ToArray(), i);
 					Emit("progress", i, Math.Min(100, (offset + ChunkSize) * 100 / data.Length));
 				}
 			}
@@ -193,7 +193,7 @@ static class Program
 	}
 
 	/// <summary>A write of file <paramref name="file"/> that fails is tried again, up to ConnectAttempts in all.</summary>
-	static async Task SendAsync(GattCharacteristic target, byte[] bytes, int file)
+	static async Task SendWithRetryAsync(GattCharacteristic target, byte[] bytes, int file)
 	{
 		for (var attempt = 1; ; attempt++)
 		{
