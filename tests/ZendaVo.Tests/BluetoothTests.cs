@@ -23,6 +23,15 @@ public class BluetoothTests
         var found = await host.Get<IBluetoothService>().DiscoverBleDevicesAsync(1);
         Assert.Equal(["C0:FF:EE:00:00:01", "C0:FF:EE:00:00:02"], found.Select(d => d.Id).Order());
         Assert.True(await host.Get<IBluetoothService>().IsBluetoothAvailableAsync());
+
+        // A host with no adapter, where bluetoothctl finds no controller.
+        var noAdapter = Path.Combine(Directory.CreateDirectory(Path.Combine(host.Dir, "bin")).FullName, "bluetoothctl");
+        File.WriteAllText(noAdapter, "#!/bin/sh\necho 'No default controller available'\n");
+        File.SetUnixFileMode(noAdapter, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(noAdapter) + ":" + path);
+        try { Assert.False(await host.Get<IBluetoothService>().IsBluetoothAvailableAsync()); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
     [Fact]

@@ -106,6 +106,16 @@ public class InfrastructureTests
         using (var zip = System.IO.Compression.ZipFile.OpenRead(Path.Combine(runFolder, "Meter_1", "Meter 1_conf_only.zip")))
             Assert.Equal("conf.json", zip.Entries.Single().Name);
         Assert.Equal(device.Id, (await host.Get<AppDbContext>().ConfigurationJobs.SingleAsync()).DeviceId);
+        await Assert.ThrowsAsync<DomainException>(() => host.Get<IDeviceService>().UpdateAsync(device.Id, new UpdateDeviceRequest("Meter 1", "", -1, "", "")));
+
+        // One device generated again into the same folder; a Double keeps its fraction.
+        var templates = host.Get<ITemplateService>();
+        var drift = await templates.CreateAsync(new CreateTemplateRequest("Drift", ""));
+        await templates.UpdateAsync(drift.Id, new UpdateTemplateRequest("Drift", "", [new SectionRequest(Core.Enums.SectionType.System, "rtc", null, 0, true,
+            [new ParameterRequest("system.rtc.drift", "drift", "Drift", Core.Enums.ParameterType.Double, false, false, "2.5", null, null, null, null, null, 0)])]));
+        await host.Get<IConfigGenerationService>().GenerateForDeviceAsync(drift.Id, device, [], host.Dir);
+        var again = await host.Get<IConfigGenerationService>().GenerateForDeviceAsync(drift.Id, device, [], host.Dir);
+        Assert.Contains("\"drift\":2.5", again.JsonContent);
     }
 
     [Theory]

@@ -229,7 +229,7 @@ public class ViewModelTests
         Assert.Empty(vm.ValidationIssues);
         await File.WriteAllTextAsync(vm.FilePath, """{"system":{"rtc":{"ntp_server":123}}}""");
         await vm.ValidateCommand.ExecuteAsync(null);
-        Assert.NotEmpty(vm.ErrorMessage);
+        Assert.Equal(["R1.1", "R1.2"], vm.ValidationIssues.Select(i => i.RuleId));
 
         vm.ClearAllCommand.Execute(null);
         Assert.True(vm.IsEmptyState && vm.ValidationIssues.Count == 0);

@@ -78,6 +78,12 @@ public class BackupService : IBackupService
                 File.Copy(src, Path.Combine(backupDir, Path.GetFileName(src)), overwrite: true);
         }
 
+        // Files left by an earlier backup and not part of this one are removed, so the folder
+        // matches BackupIncludesCerts.
+        var current = certPairs.Where(_ => includeCerts).Select(Path.GetFileName).Append("conf.json");
+        foreach (var old in Directory.GetFiles(backupDir).Where(f => !current.Contains(Path.GetFileName(f))))
+            File.Delete(old);
+
         device.HasBackup = true;
         device.BackupIncludesCerts = includeCerts;
         device.UpdatedAt = DateTime.UtcNow;

@@ -149,10 +149,10 @@ public class ConfigGenerationService : IConfigGenerationService
                 // Only when requested.
                 if (generateZip)
                 {
-                    // Name is used in the file name as given. ZipArchiveMode.Create fails if this
-                    // zip already exists, which turns the result into a failure even though
-                    // conf.json was already written.
+                    // Name is used in the file name as given. An earlier zip of this device is
+                    // replaced, since ZipArchiveMode.Create fails on an existing file.
                     var zipPath = Path.Combine(deviceFolder, $"{device.Name}_conf_only.zip");
+                    File.Delete(zipPath);
                     using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
                     // The entry is read back from the file just written, so the zip holds the same
                     // bytes as conf.json.
@@ -428,7 +428,7 @@ public class ConfigGenerationService : IConfigGenerationService
         ParameterType.Integer => int.TryParse(raw, out var i) ? i : 0,
         ParameterType.Long => long.TryParse(raw, out var l) ? l : 0L,
         ParameterType.Boolean => ParseBool(raw),
-        ParameterType.Double => int.TryParse(raw, out var d) ? d : (object)raw,
+        ParameterType.Double => double.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : (object)raw,
         _ => raw,   // Other types → keep as string
     };
 

@@ -101,6 +101,8 @@ public class DeviceService : IDeviceService
 
         if (string.IsNullOrWhiteSpace(request.Name))
             throw new DomainException("Name is required.");
+        if (request.Number < 0)
+            throw new DomainException("Number must be 0 or greater.");
 
         // Null optional text becomes an empty string, so stored text fields are never null.
         device.DeviceName       = request.Name.Trim();

@@ -406,7 +406,7 @@ public class TemplateService : ITemplateService
         public SectionType SectionType    { get; set; }
         public string SubsectionName      { get; set; } = string.Empty;
         public string? Description        { get; set; }
-        public int    SectionOrder        { get; set; }
+        public int    SectionOrder        { get; set; } = -1;
         /// <summary>
         /// A section missing isRequired in the file is treated as required, while a parameter
         /// missing it defaults to not required.
@@ -429,7 +429,7 @@ public class TemplateService : ITemplateService
         public string? AllowedValues     { get; set; }
         public string? ValidationRegex   { get; set; }
         public string? Description       { get; set; }
-        public int     ParameterOrder    { get; set; }
+        public int     ParameterOrder    { get; set; } = -1;
     }
 
     private class MetadataJson

@@ -55,6 +55,7 @@ namespace ZendaVo.Infrastructure.Services
             if (byteCount > 2048)
                 result.Issues.Add(new ValidationIssue("R5.2", "json", $"Warning: conf.json size is {byteCount} bytes and exceeds 2 KB.", Core.Enums.ValidationSeverity.Warning));
 
+            using var parsed = doc;
             var root = doc.RootElement;
             // Each pass reads the same root and only appends issues, so their order affects only
             // the order of issues in the result.
@@ -90,8 +91,8 @@ namespace ZendaVo.Infrastructure.Services
             // R1.1
             if (TryGetString(root, "system.rtc.ntp_server", out var ntpServer))
             {
-                // Only a missing key is an error. An empty, whitespace-only or JSON null value
-                // passes, because null is read as an empty string.
+                // Only a missing key or a value that is not a string is an error. An empty,
+                // whitespace-only or JSON null value passes, because null is read as an empty string.
                 if (!string.IsNullOrWhiteSpace(ntpServer) && !IsValidServerAddress(ntpServer))
                     result.Issues.Add(new ValidationIssue("R1.1", "system.rtc.ntp_server",
                         $"'{ntpServer}' is not a valid server address (hostname/IPv4, optional :port)."));
@@ -236,7 +237,9 @@ namespace ZendaVo.Infrastructure.Services
         private static bool TryGetString(JsonElement root, string path, out string value)
         {
             value = string.Empty;
-            if (!TryNavigate(root, path, out var el)) return false;
+            // A number, boolean, object or array is not a string, so it reads as absent.
+            if (!TryNavigate(root, path, out var el) || el.ValueKind is not (JsonValueKind.String or JsonValueKind.Null))
+                return false;
             // A JSON null becomes an empty string, so callers treat null as present but empty.
             value = el.GetString() ?? string.Empty;
             return true;
@@ -263,7 +266,8 @@ namespace ZendaVo.Infrastructure.Services
 
         private static void RequireNonEmpty(JsonElement root, string path, string ruleId, ValidationResult result)
         {
-            // An absent key, a null value, or a blank string all give the same "required" issue.
+            // An absent key, a null or non-string value, or a blank string all give the same
+            // "required" issue.
             if (!TryGetString(root, path, out var val) || string.IsNullOrWhiteSpace(val))
                 result.Issues.Add(new ValidationIssue(ruleId, path, $"{path} is required when its enable flag is true."));
         }

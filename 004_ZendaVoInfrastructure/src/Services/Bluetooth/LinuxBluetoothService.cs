@@ -84,8 +84,9 @@ public class LinuxBluetoothService : BluetoothServiceBase
                 bctlOut.Trim(), bctlErr.Trim());
 
             // Any output naming a controller counts as available, without checking whether it is
-            // powered.
-            if (bctlOut.Contains("Controller", StringComparison.OrdinalIgnoreCase))
+            // powered. The match is case-sensitive, so "No default controller available" does not
+            // count.
+            if (bctlOut.Contains("Controller", StringComparison.Ordinal))
             {
                 LogOperationSuccess("LinuxBluetoothService.IsBluetoothAvailableAsync (bluetoothctl OK)");
                 return true;
