@@ -54,6 +54,10 @@ public class ViewModelTests
         vm.Password = "Admin1234!";
         await vm.LoginCommand.ExecuteAsync(null);
         Assert.Equal("User is disabled", vm.ErrorMessage);
+
+        await db.Database.EnsureDeletedAsync();
+        await vm.LoginCommand.ExecuteAsync(null);
+        Assert.Contains("no such table", vm.ErrorMessage);
     }
 
     [Fact]
@@ -104,6 +108,11 @@ public class ViewModelTests
         Assert.Equal(2, saved!.Version);
         Assert.Equal("124", (await host.Get<ITemplateService>().GetByIdAsync(saved.Id))
             .Sections.SelectMany(s => s.Parameters).Single(p => p.JsonPath == "system.rtc.ntp_port").DefaultValue);
+
+        Assert.True(new ParameterViewModel { ParameterType = ParameterType.Float, MaxValue = "3", DefaultValue = "2.5" }.IsValueValid);
+        var apn = new ParameterViewModel { EnumOptions = [new("Custom APN", ""), new("Claro", "internet.comcel.com.co")], IsCustomApn = true, DefaultValue = "mi.apn" };
+        apn.SyncEnumFromDefault();
+        Assert.Equal("mi.apn", apn.DefaultValue);
     }
 
     [Fact]
@@ -286,6 +295,7 @@ public class ViewModelTests
         await vm.LoadAsync();
         vm.SelectedItem = vm.DeviceBackupItems.Single(i => i.DeviceName == "Sin copia");
         Assert.True(vm.IsBackupMissing);
+        Assert.Equal("Sin copia de seguridad", vm.SelectedItem.BadgeLabel);
 
         vm.SelectedItem = vm.DeviceBackupItems.Single(i => i.DeviceId == backedUp.Id);
         Assert.Equal("Solo conf.json", vm.SelectedItem.BadgeLabel);

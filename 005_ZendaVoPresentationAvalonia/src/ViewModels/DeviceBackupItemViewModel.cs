@@ -23,7 +23,7 @@ public class DeviceBackupItemViewModel
     {
         (true, true) => "conf.json + certificados",
         (true, false) => "Solo conf.json",
-        _ => "Sólo conf.json",
+        _ => "Sin copia de seguridad",
     };
 
     /// <summary>

@@ -53,6 +53,7 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(DiscoverDevicesCommand))]
     [NotifyCanExecuteChangedFor(nameof(DeselectDeviceCommand))]
+    [NotifyCanExecuteChangedFor(nameof(ResetBluetoothAdapterCommand))]
     private bool isDiscovering;
 
     [ObservableProperty]
@@ -406,6 +407,7 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
     [NotifyCanExecuteChangedFor(nameof(WriteToDeviceCommand))]
     [NotifyCanExecuteChangedFor(nameof(DiscoverDevicesCommand))]
     [NotifyCanExecuteChangedFor(nameof(DeselectDeviceCommand))]
+    [NotifyCanExecuteChangedFor(nameof(ResetBluetoothAdapterCommand))]
     [NotifyPropertyChangedFor(nameof(ShowWriteProgress))]
     private bool _isWriting;
 

@@ -149,9 +149,8 @@ public partial class LoginViewModel : ViewModelBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Exception during login attempt");
-            // Rethrown, so no ErrorMessage is set for exceptions; the finally block still
-            // re-enables the command.
-            throw;
+            // Shown like a refused sign-in; the finally block still re-enables the command.
+            ErrorMessage = ex.Message;
         }
         finally
         {

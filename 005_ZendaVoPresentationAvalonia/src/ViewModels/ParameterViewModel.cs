@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendaVo.Application.DTOs.Templates;
@@ -229,7 +230,10 @@ public partial class ParameterViewModel : ObservableObject
         // Custom APN: anything not in the known list falls into the "Personalizado" (empty-value) option
         if (SelectedEnumOption is null && IsCustomApn)
         {
-            SelectedEnumOption = EnumOptions.FirstOrDefault(o => o.Value == "");
+            // Selected under the sync guard, so picking custom does not clear the value first.
+            _syncing = true;
+            try { SelectedEnumOption = EnumOptions.FirstOrDefault(o => o.Value == ""); }
+            finally { _syncing = false; }
             CustomApnText = DefaultValue;
         }
         else if (SelectedEnumOption is null)
@@ -320,7 +324,8 @@ public partial class ParameterViewModel : ObservableObject
 
     /// <summary>
     /// Validates current value against min/max constraints for numeric types (Integer/Float).
-    /// Returns false if the value is not a whole number or is outside the allowed range.
+    /// Returns false if the value is not a number (a whole one for Integer and Long) or is outside
+    /// the allowed range.
     /// Empty constraints are treated as unbounded.
     /// </summary>
     public bool IsValueValid => ValidateValueAgainstConstraints();
@@ -332,14 +337,17 @@ public partial class ParameterViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(DefaultValue))
             return true;
 
-        // Integer, Long and Float values are all parsed as long, so "2.5" fails.
-        if (!long.TryParse(DefaultValue, out var val))
+        // Integer and Long values must be whole numbers, so "2.5" fails for them; a Float may
+        // have a fraction, written with a point as in conf.json.
+        if (ParameterType != ParameterType.Float && !long.TryParse(DefaultValue, out _))
+            return false;
+        if (!double.TryParse(DefaultValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var val))
             return false;
 
-        // A bound that does not parse as long is ignored, as if it were not set.
-        if (!string.IsNullOrWhiteSpace(MinValue) && long.TryParse(MinValue, out var min) && val < min)
+        // A bound that does not parse as a number is ignored, as if it were not set.
+        if (!string.IsNullOrWhiteSpace(MinValue) && double.TryParse(MinValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var min) && val < min)
             return false;
-        if (!string.IsNullOrWhiteSpace(MaxValue) && long.TryParse(MaxValue, out var max) && val > max)
+        if (!string.IsNullOrWhiteSpace(MaxValue) && double.TryParse(MaxValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var max) && val > max)
             return false;
 
         return true;

@@ -261,9 +261,11 @@ public partial class TemplateEditorViewModel : ViewModelBase
             else
             {
                 // The create request carries only name and description; the sections go in the
-                // update that follows, against the new id.
+                // update that follows, against the new id. The id is kept at once, so a save
+                // retried after a failed update edits this template instead of creating another.
                 var dto = await _templateService.CreateAsync(
                     new CreateTemplateRequest(TemplateName, Description));
+                _templateId = dto.Id;
                 if (Sections.Count > 0)
                 {
                     var updateReq = new UpdateTemplateRequest(

@@ -16,6 +16,7 @@ namespace ZendaVo.Presentation.Avalonia.Views;
 public partial class DeviceProvisioningView : UserControl
 {
     private DispatcherTimer? _bluetoothCheckTimer;
+    private DeviceProvisioningViewModel? _viewModel;
 
     public DeviceProvisioningView()
     {
@@ -30,9 +31,20 @@ public partial class DeviceProvisioningView : UserControl
 
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
-        // Handlers are attached for each view model assigned; none are detached here, so a view
-        // model that is assigned again gets its handlers added once more.
-        if (DataContext is DeviceProvisioningViewModel vm)
+        // The previous view model's handlers are detached first, so a view model assigned again
+        // gets them once and a view left behind is not kept alive by it.
+        if (_viewModel is { } old)
+        {
+            old.SelectConfJsonRequested -= OnSelectConfJson;
+            old.SelectVpnPrivateKeyRequested -= OnSelectVpnPrivateKey;
+            old.SelectVpnPublicKeyRequested -= OnSelectVpnPublicKey;
+            old.SelectMqttCaCertRequested -= OnSelectMqttCaCert;
+            old.SelectMqttKey1Requested -= OnSelectMqttKey1;
+            old.SelectMqttKey2Requested -= OnSelectMqttKey2;
+            old.WriteProgressLog.CollectionChanged -= OnWriteLogChanged;
+        }
+        _viewModel = DataContext as DeviceProvisioningViewModel;
+        if (_viewModel is { } vm)
         {
             vm.SelectConfJsonRequested += OnSelectConfJson;
             vm.SelectVpnPrivateKeyRequested += OnSelectVpnPrivateKey;

@@ -44,26 +44,32 @@ public partial class GenerationWizardView : UserControl
     private static readonly IValueConverter IssueCards = new FuncValueConverter<IEnumerable<ValidationIssue>?, List<ValidationIssueViewModel>?>(
         issues => issues?.Select(i => new ValidationIssueViewModel(i)).ToList());
 
+    private GenerationWizardViewModel? _viewModel;
+
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
-        if (DataContext is GenerationWizardViewModel vm)
+        // Removing from the previous view model before adding keeps one handler per event, also
+        // when the same view model is assigned again, so one request never opens two pickers.
+        if (_viewModel is { } old)
         {
-            // Removing before adding keeps one handler per event when the same view model is
-            // assigned again, so one request never opens two pickers.
-            vm.SelectExportPathRequested -= OnSelectExportPath;
+            old.SelectExportPathRequested -= OnSelectExportPath;
+            old.ImportCsvRequested -= OnImportCsv;
+            old.FocusStep2FirstFieldRequested -= OnFocusStep2FirstField;
+            old.ScrollToStep1SelectedRequested -= OnScrollToStep1Selected;
+            old.ScrollToStep2SelectedRequested -= OnScrollToStep2Selected;
+            old.CopyToClipboardRequested -= OnCopyToClipboard;
+            old.PropertyChanged -= OnViewModelPropertyChanged;
+        }
+        _viewModel = DataContext as GenerationWizardViewModel;
+        if (_viewModel is { } vm)
+        {
             vm.SelectExportPathRequested += OnSelectExportPath;
-            vm.ImportCsvRequested -= OnImportCsv;
             vm.ImportCsvRequested += OnImportCsv;
-            vm.FocusStep2FirstFieldRequested -= OnFocusStep2FirstField;
             vm.FocusStep2FirstFieldRequested += OnFocusStep2FirstField;
-            vm.ScrollToStep1SelectedRequested -= OnScrollToStep1Selected;
             vm.ScrollToStep1SelectedRequested += OnScrollToStep1Selected;
-            vm.ScrollToStep2SelectedRequested -= OnScrollToStep2Selected;
             vm.ScrollToStep2SelectedRequested += OnScrollToStep2Selected;
-            vm.CopyToClipboardRequested -= OnCopyToClipboard;
             vm.CopyToClipboardRequested += OnCopyToClipboard;
-            vm.PropertyChanged -= OnViewModelPropertyChanged;
             vm.PropertyChanged += OnViewModelPropertyChanged;
             UpdateVisualState(vm);
         }

@@ -16,17 +16,16 @@ internal static class ManualHelper
             var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
             // File.Create overwrites an earlier copy of the manual each time.
             var destPath = Path.Combine(downloads, "Manual_ZenleMex.pdf");
+            // The copy is closed before the viewer starts, so it finds the whole file.
             using (var stream = AssetLoader.Open(uri, null))
             using (var fs = File.Create(destPath))
-            {
                 stream.CopyTo(fs);
-                // UseShellExecute is required so the PDF opens in its default viewer.
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                {
-                    FileName = destPath,
-                    UseShellExecute = true
-                });
-            }
+            // UseShellExecute is required so the PDF opens in its default viewer.
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = destPath,
+                UseShellExecute = true
+            });
         }
         catch { }
     }

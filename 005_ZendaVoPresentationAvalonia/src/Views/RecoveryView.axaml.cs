@@ -11,11 +11,17 @@ public partial class RecoveryView : UserControl
         InitializeComponent();
     }
 
+    private RecoveryViewModel? _viewModel;
+
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
 
-        if (DataContext is RecoveryViewModel vm)
+        // The previous view model's handler is detached, so one request copies once.
+        if (_viewModel is not null)
+            _viewModel.CopyToClipboardRequested -= OnCopyToClipboardRequested;
+        _viewModel = DataContext as RecoveryViewModel;
+        if (_viewModel is { } vm)
         {
             // ViewModel からのクリップボードコピー要求を購読する。
             vm.CopyToClipboardRequested += OnCopyToClipboardRequested;

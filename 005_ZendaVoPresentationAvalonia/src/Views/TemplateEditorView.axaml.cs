@@ -16,11 +16,17 @@ public partial class TemplateEditorView : UserControl
         DataContextChanged += OnDataContextChanged;
     }
 
+    private TemplateEditorViewModel? _viewModel;
+
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
-        if (DataContext is TemplateEditorViewModel vm)
+        // The previous view model's handler is detached, so it fires once, for the current one.
+        if (_viewModel is not null)
+            _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+        _viewModel = DataContext as TemplateEditorViewModel;
+        if (_viewModel is not null)
         {
-            vm.PropertyChanged += OnViewModelPropertyChanged;
+            _viewModel.PropertyChanged += OnViewModelPropertyChanged;
         }
     }
 

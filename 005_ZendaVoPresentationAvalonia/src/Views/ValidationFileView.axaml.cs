@@ -14,10 +14,16 @@ public partial class ValidationFileView : UserControl
         DataContextChanged += OnDataContextChanged;
     }
 
+    private ValidationFileViewModel? _viewModel;
+
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
-        if (DataContext is ValidationFileViewModel vm)
-            vm.SelectFileRequested += OnSelectFileRequested;
+        // The previous view model's handler is detached, so only the current one opens the picker.
+        if (_viewModel is not null)
+            _viewModel.SelectFileRequested -= OnSelectFileRequested;
+        _viewModel = DataContext as ValidationFileViewModel;
+        if (_viewModel is not null)
+            _viewModel.SelectFileRequested += OnSelectFileRequested;
     }
 
     /// <summary>
