@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -428,7 +429,7 @@ public class ConfigGenerationService : IConfigGenerationService
         ParameterType.Integer => int.TryParse(raw, out var i) ? i : 0,
         ParameterType.Long => long.TryParse(raw, out var l) ? l : 0L,
         ParameterType.Boolean => ParseBool(raw),
-        ParameterType.Double => double.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : (object)raw,
+        ParameterType.Double => double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : (object)raw,
         _ => raw,   // Other types → keep as string
     };
 
