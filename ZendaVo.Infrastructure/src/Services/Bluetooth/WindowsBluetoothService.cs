@@ -5,7 +5,7 @@ using ZendaVo.Core.Services;
 namespace ZendaVo.Infrastructure.Services.Bluetooth;
 
 /// <summary>
-/// Bluetooth LE on Windows through the BleWinPairer helper (001), which sits next to the
+/// Bluetooth LE on Windows through the BleWinPairer helper, which sits next to the
 /// application and prints the JSON line events described on <see cref="BluetoothServiceBase"/>.
 /// The write pairs first when the device is not paired yet, so "pairing", "paired" and
 /// "pin_required" events may come before the file events.
