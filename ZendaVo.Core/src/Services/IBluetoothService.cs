@@ -1,62 +1,72 @@
 using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace ZendaVo.Core.Services;
 
-/// <summary>Information about a nearby Bluetooth audio device found during discovery.</summary>
-/// <param name="Id">Unique device identifier (BLE address or platform device ID).</param>
-/// <param name="Name">Human-readable device name as advertised.</param>
-/// <param name="SignalStrength">Received Signal Strength Indicator in dBm (closer to 0 = stronger).</param>
-/// <param name="DiscoveredAt">UTC timestamp when the device was first or most recently seen.</param>
-public record BluetoothDeviceInfo(
-    string  Id,
-    string  Name,
-    int     SignalStrength,
-    DateTimeOffset DiscoveredAt);
-
-/// <summary>Result of a single-file Bluetooth write operation.</summary>
-public record BluetoothWriteResult(
-    bool    Success,
-    string  Message,
-    Exception? Exception = null);
-
 /// <summary>
-/// An event that reports file-transfer progress and status.
+/// Interface for Bluetooth Low Energy configuration service.
+/// Allows writing functions to already-paired devices via BLE.
 /// </summary>
-/// <param name="EventType">
-/// One of the event-type constants declared on this record.
-/// </param>
-/// <param name="Passkey">Passkey to show when a PIN is required.</param>
-/// <param name="FileIndex">Index of the file the event refers to, or -1 when it refers to none.</param>
-public record BluetoothTransferEvent(
-    string   EventType,
-    int      PercentComplete = 0,
-    string?  Message         = null,
-    int?     ErrorCode       = null,
-    string?  Passkey         = null,
-    int      FileIndex       = -1)
+public interface IBluetoothService
 {
     /// <summary>
-    /// EventType holds these literal strings, and the record never checks it against them, so any
-    /// text is accepted. Editing a value breaks code that compares against the old text.
+    /// Checks if Bluetooth is available on this device
     /// </summary>
-    public const string Connecting  = "connecting";
-    public const string Connected   = "connected";
-    public const string UploadStart = "upload_start";
+    Task<bool> IsBluetoothAvailableAsync(CancellationToken cancellationToken = default);
+    
     /// <summary>
-    /// The record does not clamp PercentComplete, so values outside 0 to 100 pass through
-    /// unchanged.
+    /// Discovers available BLE devices within range
     /// </summary>
-    public const string Progress    = "progress";
-    public const string Done        = "done";
-    public const string Error       = "error";
-    public const string Prescan     = "prescan";
-    public const string Retry       = "retry";
-    public const string Verifying   = "verifying";
+    Task<IReadOnlyList<BluetoothDeviceInfo>> DiscoverBleDevicesAsync(
+        int timeoutSeconds = 5,
+        IProgress<BluetoothDeviceInfo>? progress = null,
+        CancellationToken cancellationToken = default);
+    
     /// <summary>
-    /// Nothing ties Passkey to this type; the record accepts a passkey on any event.
+    /// Connects to a BLE device and verifies connection
     /// </summary>
-    public const string PinRequired = "pin_required";
-    public const string FileStart   = "file_start";
-    public const string FileDone    = "file_done";
-    public const string FileRetry   = "file_retry";
+    Task<BluetoothWriteResult> ConnectAndVerifyAsync(
+        string deviceId,
+        IProgress<BluetoothTransferEvent>? progress = null,
+        CancellationToken cancellationToken = default);
+    
+    /// <summary>
+    /// Unpairs a BLE device
+    /// </summary>
+    Task<bool> UnpairDeviceAsync(string deviceId, CancellationToken cancellationToken = default);
+    
+    /// <summary>
+    /// Resets the BLE adapter
+    /// </summary>
+    Task<bool> ResetBluetoothAdapterAsync(CancellationToken cancellationToken = default);
+    
+    /// <summary>
+    /// Sends restart command to device
+    /// </summary>
+    Task<BluetoothWriteResult> RestartDeviceAsync(
+        string deviceId,
+        IProgress<BluetoothTransferEvent>? progress = null,
+        CancellationToken cancellationToken = default);
+    
+    /// <summary>
+    /// Writes multiple files to a device in one operation
+    /// </summary>
+    Task<BluetoothWriteResult> WriteMultipleFilesAsync(
+        string deviceId,
+        IReadOnlyList<(string FilePath, int FunctionCode)> files,
+        bool restartAfter = true,
+        IProgress<BluetoothTransferEvent>? progress = null,
+        CancellationToken cancellationToken = default);
+    
+    /// <summary>
+    /// Writes a firmware file to a BLE device
+    /// </summary>
+    Task<BluetoothWriteResult> WriteToDeviceAsync(
+        string deviceId,
+        string filePath,
+        int functionCode = 1,
+        IProgress<BluetoothTransferEvent>? progress = null,
+        CancellationToken cancellationToken = default);
 }
