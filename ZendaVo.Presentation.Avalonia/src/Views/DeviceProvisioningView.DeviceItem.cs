@@ -25,7 +25,7 @@ public partial class DeviceProvisioningView : UserControl
     /// Bindings here use relative paths, so they resolve against whatever DataContext the returned
     /// tree receives.
     /// </summary>
-    private static Control BuildView()
+    private static Control BuildDeviceItem()
     {
         var root = new Border
         {

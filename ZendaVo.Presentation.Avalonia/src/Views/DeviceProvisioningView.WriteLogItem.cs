@@ -9,9 +9,9 @@ namespace ZendaVo.Presentation.Avalonia.Views
 {
     public partial class DeviceProvisioningView : UserControl
     {
-        private class ViewBuildClosure
+        private class ItemTemplates
         {
-            public static object BuildStatusMessage(IServiceProvider serviceProvider)
+            public static Control BuildStatusMessage()
             {
                 // Panel overlays its children instead of stacking them, so all four notes share
                 // one spot. If several flags are true, the later child draws on top; if none is,

@@ -11,7 +11,7 @@ using ZendaVo.Presentation.Avalonia.ViewModels;
 namespace ZendaVo.Presentation.Avalonia.Views;
 
 /// <summary>
-/// 设备授权视图
+/// The device provisioning page.
 /// </summary>
 public partial class DeviceProvisioningView : UserControl
 {
@@ -21,8 +21,8 @@ public partial class DeviceProvisioningView : UserControl
     public DeviceProvisioningView()
     {
         InitializeComponent();
-        DevicesList.ItemTemplate = new FuncDataTemplate<BluetoothDeviceItemViewModel>((_, _) => BuildView());
-        WriteLogList.ItemTemplate = new FuncDataTemplate<WriteLogEntry>((_, _) => (Control)ViewBuildClosure.BuildStatusMessage(null!));
+        DevicesList.ItemTemplate = new FuncDataTemplate<BluetoothDeviceItemViewModel>((_, _) => BuildDeviceItem());
+        WriteLogList.ItemTemplate = new FuncDataTemplate<WriteLogEntry>((_, _) => ItemTemplates.BuildStatusMessage());
 
         DataContextChanged += OnDataContextChanged;
         Loaded += OnLoaded;
@@ -185,7 +185,7 @@ public partial class DeviceProvisioningView : UserControl
     }
 
     /// <summary>
-    /// 通用证书/密钥文件选择
+    /// Picks a certificate or key file for any of the certificate fields.
     /// </summary>
     private async Task PickCertFile(string currentPath, Action<string> setPath)
     {

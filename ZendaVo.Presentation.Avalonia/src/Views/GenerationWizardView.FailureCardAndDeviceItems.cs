@@ -16,13 +16,13 @@ namespace ZendaVo.Presentation.Avalonia.Views;
 /// </summary>
 public partial class GenerationWizardView : UserControl
 {
-    private partial class XamlClosure_2
+    private partial class ItemTemplates
     {
         /// <summary>
         /// Builds the message card: a pale card with a red left stripe, holding a bold title and a
         /// wrapped message, all bound against the item's data context.
         /// </summary>
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static Control BuildFailureCard()
         {
             var card = new Border
             {
@@ -66,7 +66,7 @@ public partial class GenerationWizardView : UserControl
         /// Builds a row with name and description stacked on the left and the number in an
         /// auto-sized right column; the star column absorbs the remaining width.
         /// </summary>
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static Control BuildDeviceItem()
         {
             var grid = new Grid
             {
@@ -104,7 +104,7 @@ public partial class GenerationWizardView : UserControl
             // hide the whole label, prefix included.
             number.Bind(Visual.IsVisibleProperty, new Binding("Number")
             {
-                Converter = (IValueConverter)Converters.NumberConverters.IsPositive
+                Converter = Converters.NumberConverters.IsPositive
             });
             grid.Children.Add(number);
 
@@ -115,7 +115,7 @@ public partial class GenerationWizardView : UserControl
         /// Builds a highlighted hint above the list of parameters; the hint keeps full opacity
         /// while ParametersOpacity fades only the list.
         /// </summary>
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static Control BuildPersonalizableGroup()
         {
             var panel = new StackPanel
             {

@@ -14,13 +14,13 @@ namespace ZendaVo.Presentation.Avalonia.Views;
 
 public partial class GenerationWizardView : UserControl
 {
-    private partial class GenerationWizardContentClosure
+    private partial class ItemTemplates
     {
         /// <summary>
         /// Builds one parameter row; every binding resolves against the row's DataContext, so the
         /// property names must match that item's view model.
         /// </summary>
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static Control BuildParameterRow()
         {
             var root = new StackPanel { Spacing = 0 };
 

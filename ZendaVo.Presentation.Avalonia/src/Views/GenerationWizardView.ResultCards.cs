@@ -10,14 +10,14 @@ namespace ZendaVo.Presentation.Avalonia.Views;
 
 public partial class GenerationWizardView : UserControl
 {
-    private partial class XamlClosure_2
+    private partial class ItemTemplates
     {
         /// <summary>
         /// Builds one entry of an issue list: an error card and a warning card stacked in one
         /// panel, each shown only when its flag is true. If IsError and IsWarning are both true,
         /// both cards appear; if neither is true, the panel is empty apart from its bottom margin.
         /// </summary>
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static Control BuildIssueCard()
         {
             var root = new StackPanel
             {
@@ -100,7 +100,7 @@ public partial class GenerationWizardView : UserControl
         /// <summary>
         /// Builds the card for an entry that passed, shown only while Success is true.
         /// </summary>
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static Control BuildSuccessCard()
         {
             var root = new Border
             {

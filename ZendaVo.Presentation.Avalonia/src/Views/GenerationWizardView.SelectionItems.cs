@@ -11,9 +11,9 @@ namespace ZendaVo.Presentation.Avalonia.Views;
 
 public partial class GenerationWizardView : UserControl
 {
-    private partial class GenerationWizardContentClosure
+    private partial class ItemTemplates
     {
-        public static object BuildWizardLayout(IServiceProvider serviceProvider)
+        public static Control BuildTemplateItem()
         {
             // The star column takes all width the badge and date leave over, so those two stay at
             // their natural size and only the text column shrinks.
@@ -68,7 +68,7 @@ public partial class GenerationWizardView : UserControl
             return grid;
         }
 
-        public static object BuildNumberPanel(IServiceProvider serviceProvider)
+        public static Control BuildNumberPanel()
         {
             var panel = new StackPanel
             {

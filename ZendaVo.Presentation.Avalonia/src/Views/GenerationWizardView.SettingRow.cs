@@ -15,13 +15,13 @@ namespace ZendaVo.Presentation.Avalonia.Views;
 
 public partial class GenerationWizardView : UserControl
 {
-    private partial class GenerationWizardContentClosure
+    private partial class ItemTemplates
     {
         /// <summary>
         /// Builds one setting row: an optional group heading, then the setting's editor. Bindings
         /// are by name, so they resolve against the row's DataContext at runtime.
         /// </summary>
-        public static object BuildContent(IServiceProvider serviceProvider)
+        public static Control BuildSettingRow()
         {
             var root = new StackPanel { Spacing = 0 };
 

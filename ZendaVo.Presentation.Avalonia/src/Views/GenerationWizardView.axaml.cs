@@ -21,20 +21,20 @@ public partial class GenerationWizardView : UserControl
     {
         InitializeComponent();
         // The builders of the other parts are the item templates of the lists.
-        Step1ListBox.ItemTemplate = new FuncDataTemplate<TemplateDto>((_, _) => (Control)GenerationWizardContentClosure.BuildWizardLayout(null!));
-        Step2ListBox.ItemTemplate = new FuncDataTemplate<DeviceDto>((_, _) => (Control)XamlClosure_2.Build_6(null!));
+        Step1ListBox.ItemTemplate = new FuncDataTemplate<TemplateDto>((_, _) => ItemTemplates.BuildTemplateItem());
+        Step2ListBox.ItemTemplate = new FuncDataTemplate<DeviceDto>((_, _) => ItemTemplates.BuildDeviceItem());
         SharedSectionsList.ItemTemplate = new FuncDataTemplate<TemplateSectionViewModel>((_, _) => BuildParameterSection());
-        PersonalizeDeviceBox.ItemTemplate = new FuncDataTemplate<DeviceDto>((_, _) => (Control)GenerationWizardContentClosure.BuildNumberPanel(null!));
-        DeviceGroupsList.ItemTemplate = new FuncDataTemplate<PersonalizableGroupViewModel>((_, _) => (Control)XamlClosure_2.Build_7(null!));
+        PersonalizeDeviceBox.ItemTemplate = new FuncDataTemplate<DeviceDto>((_, _) => ItemTemplates.BuildNumberPanel());
+        DeviceGroupsList.ItemTemplate = new FuncDataTemplate<PersonalizableGroupViewModel>((_, _) => ItemTemplates.BuildPersonalizableGroup());
         ResultsList.ItemTemplate = new FuncDataTemplate<GenerationResult>((_, _) => new StackPanel
         {
             Children =
             {
-                (Control)XamlClosure_2.Build_4(null!), (Control)XamlClosure_2.Build_5(null!),
+                ItemTemplates.BuildSuccessCard(), ItemTemplates.BuildFailureCard(),
                 new ItemsControl
                 {
                     [!ItemsControl.ItemsSourceProperty] = new Binding("Validation.Issues") { Converter = IssueCards },
-                    ItemTemplate = new FuncDataTemplate<ValidationIssueViewModel>((_, _) => (Control)XamlClosure_2.Build_3(null!))
+                    ItemTemplate = new FuncDataTemplate<ValidationIssueViewModel>((_, _) => ItemTemplates.BuildIssueCard())
                 }
             }
         });

@@ -17,7 +17,7 @@ public partial class SettingsView : UserControl
 	public SettingsView()
 	{
 		InitializeComponent();
-		LanguageComboBox.ItemTemplate = new FuncDataTemplate<LanguageOption>((_, _) => (Control)XamlBuildClosure.BuildRoot(null!));
+		LanguageComboBox.ItemTemplate = new FuncDataTemplate<LanguageOption>((_, _) => ItemTemplates.BuildLanguageItem());
 	}
 
 	protected override void OnDataContextChanged(EventArgs e)
@@ -42,9 +42,9 @@ public partial class SettingsView : UserControl
 			vm.ExportPath = folders[0].Path.LocalPath;
 	}
 
-	private class XamlBuildClosure
+	private class ItemTemplates
 	{
-		public static object BuildRoot(IServiceProvider serviceProvider)
+		public static Control BuildLanguageItem()
 		{
 			StackPanel stackPanel = new StackPanel();
 			stackPanel.Orientation = Orientation.Horizontal;
