@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace ZendaVo.Infrastructure.Repositories;
 
 /// <summary>
-/// 导入日志仓储实现
+/// Stores the import logs.
 /// </summary>
 public class ImportLogRepository : IImportLogRepository
 {
