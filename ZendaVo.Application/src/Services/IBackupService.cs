@@ -14,7 +14,7 @@ public interface IBackupService
         int deviceId,
         string confJsonContent,
         string vpnPrivateKeyPath, string vpnPublicKeyPath,
-        string mqttCaCertPath, string mqttKey1Path, string mqttKey2Path,
+        string mqttCaCertPath, string mqttClientCertPath, string mqttClientKeyPath,
         CancellationToken ct = default);
 
     /// <summary>

@@ -39,8 +39,8 @@ public class BackupService : IBackupService
         string? vpnPrivateKeyPath,
         string? vpnPublicKeyPath,
         string? mqttCaCertPath,
-        string? mqttKey1Path,
-        string? mqttKey2Path,
+        string? mqttClientCertPath,
+        string? mqttClientKeyPath,
         CancellationToken ct = default)
     {
         var device = await _context.Devices.FindAsync(new object[] { deviceId }, ct)
@@ -60,7 +60,7 @@ public class BackupService : IBackupService
         var certPairs = new[]
             {
                 vpnPrivateKeyPath, vpnPublicKeyPath,
-                mqttCaCertPath, mqttKey1Path, mqttKey2Path
+                mqttCaCertPath, mqttClientCertPath, mqttClientKeyPath
             }.Where(p => !string.IsNullOrEmpty(p))
              .Select(p => p!)
              .ToArray();

@@ -169,7 +169,7 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
         IsBluetoothAvailable &&
         ConfJsonLoaded &&
         (!EnableVpn  || (File.Exists(VpnPrivateKeyPath) && File.Exists(VpnPublicKeyPath))) &&
-        (!EnableMqtt || (File.Exists(MqttCaCertPath) && File.Exists(MqttKey1Path) && File.Exists(MqttKey2Path)));
+        (!EnableMqtt || (File.Exists(MqttCaCertPath) && File.Exists(MqttClientCertPath) && File.Exists(MqttClientKeyPath)));
 
     [RelayCommand(CanExecute = nameof(CanDiscoverDevices))]
     private async Task DiscoverDevicesAsync()
@@ -375,12 +375,12 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(WriteToDeviceCommand))]
     [NotifyCanExecuteChangedFor(nameof(DiscoverDevicesCommand))]
-    private string _mqttKey1Path = string.Empty;
+    private string _mqttClientCertPath = string.Empty;
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(WriteToDeviceCommand))]
     [NotifyCanExecuteChangedFor(nameof(DiscoverDevicesCommand))]
-    private string _mqttKey2Path = string.Empty;
+    private string _mqttClientKeyPath = string.Empty;
 
     [ObservableProperty]
     private string _vpnCertError = string.Empty;
@@ -548,9 +548,9 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
 
     public event EventHandler? SelectMqttCaCertRequested;
 
-    public event EventHandler? SelectMqttKey1Requested;
+    public event EventHandler? SelectMqttClientCertRequested;
 
-    public event EventHandler? SelectMqttKey2Requested;
+    public event EventHandler? SelectMqttClientKeyRequested;
 
     [RelayCommand]
     private void SelectConfJson()
@@ -732,10 +732,10 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
     private void SelectMqttCaCert() => SelectMqttCaCertRequested?.Invoke(this, EventArgs.Empty);
 
     [RelayCommand]
-    private void SelectMqttKey1() => SelectMqttKey1Requested?.Invoke(this, EventArgs.Empty);
+    private void SelectMqttClientCert() => SelectMqttClientCertRequested?.Invoke(this, EventArgs.Empty);
 
     [RelayCommand]
-    private void SelectMqttKey2() => SelectMqttKey2Requested?.Invoke(this, EventArgs.Empty);
+    private void SelectMqttClientKey() => SelectMqttClientKeyRequested?.Invoke(this, EventArgs.Empty);
 
     /// <summary>
     /// Returns true when <paramref name="path"/> exists and has an allowed extension.
@@ -761,7 +761,7 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
         ConfJsonLoaded &&
         !IsWriting &&
         (!EnableVpn  || (File.Exists(VpnPrivateKeyPath) && File.Exists(VpnPublicKeyPath))) &&
-        (!EnableMqtt || (File.Exists(MqttCaCertPath) && File.Exists(MqttKey1Path) && File.Exists(MqttKey2Path)));
+        (!EnableMqtt || (File.Exists(MqttCaCertPath) && File.Exists(MqttClientCertPath) && File.Exists(MqttClientKeyPath)));
 
     [RelayCommand(CanExecute = nameof(CanWriteToDevice))]
     private async Task WriteToDeviceAsync()
@@ -851,8 +851,8 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
         if (EnableMqtt)
         {
             files.Add((MqttCaCertPath, 3, "Certificado CA (MQTT)"));
-            files.Add((MqttKey1Path,   4, "Certificado cliente (MQTT)"));
-            files.Add((MqttKey2Path,   5, "Clave cliente (MQTT)"));
+            files.Add((MqttClientCertPath, 4, "Certificado cliente (MQTT)"));
+            files.Add((MqttClientKeyPath,  5, "Clave cliente (MQTT)"));
         }
         files.Add((ConfJsonPath, 1, "Configuración (conf.json)"));
 
@@ -1070,14 +1070,14 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
                 var vpnPriv = EnableVpn  ? VpnPrivateKeyPath : null;
                 var vpnPub  = EnableVpn  ? VpnPublicKeyPath  : null;
                 var mqttCa  = EnableMqtt ? MqttCaCertPath    : null;
-                var mqtt1   = EnableMqtt ? MqttKey1Path      : null;
-                var mqtt2   = EnableMqtt ? MqttKey2Path      : null;
+                var mqttClientCert = EnableMqtt ? MqttClientCertPath : null;
+                var mqttClientKey  = EnableMqtt ? MqttClientKeyPath  : null;
 
                 await _backupService.CreateInternalBackupAsync(
                     _loadedDbDeviceId,
                     confContent,
                     vpnPriv, vpnPub,
-                    mqttCa, mqtt1, mqtt2,
+                    mqttCa, mqttClientCert, mqttClientKey,
                     _operationCts.Token);
                 WriteProgressLog.Add(new WriteLogEntry("💾 Copia de seguridad interna guardada", WriteLogStatus.Success));
             }
@@ -1104,8 +1104,8 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
         VpnPrivateKeyPath  = string.Empty;
         VpnPublicKeyPath   = string.Empty;
         MqttCaCertPath     = string.Empty;
-        MqttKey1Path       = string.Empty;
-        MqttKey2Path       = string.Empty;
+        MqttClientCertPath = string.Empty;
+        MqttClientKeyPath  = string.Empty;
         VpnCertError       = string.Empty;
         MqttCertError      = string.Empty;
         ClearError();
@@ -1164,8 +1164,8 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
         VpnPrivateKeyPath       = string.Empty;
         VpnPublicKeyPath        = string.Empty;
         MqttCaCertPath          = string.Empty;
-        MqttKey1Path            = string.Empty;
-        MqttKey2Path            = string.Empty;
+        MqttClientCertPath      = string.Empty;
+        MqttClientKeyPath       = string.Empty;
         VpnCertError            = string.Empty;
         MqttCertError           = string.Empty;
         WriteStatus             = string.Empty;
@@ -1204,10 +1204,10 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
                 VpnPublicKeyPath = settings.ExportPath;
             if (string.IsNullOrEmpty(MqttCaCertPath))
                 MqttCaCertPath = settings.ExportPath;
-            if (string.IsNullOrEmpty(MqttKey1Path))
-                MqttKey1Path = settings.ExportPath;
-            if (string.IsNullOrEmpty(MqttKey2Path))
-                MqttKey2Path = settings.ExportPath;
+            if (string.IsNullOrEmpty(MqttClientCertPath))
+                MqttClientCertPath = settings.ExportPath;
+            if (string.IsNullOrEmpty(MqttClientKeyPath))
+                MqttClientKeyPath = settings.ExportPath;
         }
         catch { }
     }

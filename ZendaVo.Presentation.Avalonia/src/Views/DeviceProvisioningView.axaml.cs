@@ -39,8 +39,8 @@ public partial class DeviceProvisioningView : UserControl
             old.SelectVpnPrivateKeyRequested -= OnSelectVpnPrivateKey;
             old.SelectVpnPublicKeyRequested -= OnSelectVpnPublicKey;
             old.SelectMqttCaCertRequested -= OnSelectMqttCaCert;
-            old.SelectMqttKey1Requested -= OnSelectMqttKey1;
-            old.SelectMqttKey2Requested -= OnSelectMqttKey2;
+            old.SelectMqttClientCertRequested -= OnSelectMqttClientCert;
+            old.SelectMqttClientKeyRequested -= OnSelectMqttClientKey;
             old.WriteProgressLog.CollectionChanged -= OnWriteLogChanged;
         }
         _viewModel = DataContext as DeviceProvisioningViewModel;
@@ -50,8 +50,8 @@ public partial class DeviceProvisioningView : UserControl
             vm.SelectVpnPrivateKeyRequested += OnSelectVpnPrivateKey;
             vm.SelectVpnPublicKeyRequested += OnSelectVpnPublicKey;
             vm.SelectMqttCaCertRequested += OnSelectMqttCaCert;
-            vm.SelectMqttKey1Requested += OnSelectMqttKey1;
-            vm.SelectMqttKey2Requested += OnSelectMqttKey2;
+            vm.SelectMqttClientCertRequested += OnSelectMqttClientCert;
+            vm.SelectMqttClientKeyRequested += OnSelectMqttClientKey;
             vm.WriteProgressLog.CollectionChanged += OnWriteLogChanged;
         }
     }
@@ -172,16 +172,16 @@ public partial class DeviceProvisioningView : UserControl
         await PickCertFile(vm.MqttCaCertPath, path => vm.MqttCaCertPath = path);
     }
 
-    private async void OnSelectMqttKey1(object? sender, EventArgs e)
+    private async void OnSelectMqttClientCert(object? sender, EventArgs e)
     {
         if (DataContext is not DeviceProvisioningViewModel vm) return;
-        await PickCertFile(vm.MqttKey1Path, path => vm.MqttKey1Path = path);
+        await PickCertFile(vm.MqttClientCertPath, path => vm.MqttClientCertPath = path);
     }
 
-    private async void OnSelectMqttKey2(object? sender, EventArgs e)
+    private async void OnSelectMqttClientKey(object? sender, EventArgs e)
     {
         if (DataContext is not DeviceProvisioningViewModel vm) return;
-        await PickCertFile(vm.MqttKey2Path, path => vm.MqttKey2Path = path);
+        await PickCertFile(vm.MqttClientKeyPath, path => vm.MqttClientKeyPath = path);
     }
 
     /// <summary>
