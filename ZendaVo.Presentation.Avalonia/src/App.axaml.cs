@@ -57,10 +57,10 @@ public partial class App : global::Avalonia.Application
 
         Log.Information("ZenleMex Configuration Tool starting.");
 
-        // Disable the Windows Swift Pair / "Set up your Index" toast: every time the headset
-        // pairs and re-connects, Windows re-fires it and it had hijacked focus away from the
-        // window mid-flow (BLE OTA). It's a per-app-identity user setting, so a desktop app —
-        // which has no UWP identity to carry a manifest toggle — must clear it itself, once.
+        // Disable the Windows Swift Pair toast: every time a device pairs and re-connects,
+        // Windows re-fires it and it had hijacked focus away from the window mid-flow (BLE
+        // write). It's a per-app-identity user setting, so a desktop app — which has no UWP
+        // identity to carry a manifest toggle — must clear it itself, once.
         DisableSwiftPairNotification();
 
         // ── DI setup ──────────────────────────────────────────────────
@@ -167,7 +167,7 @@ public partial class App : global::Avalonia.Application
     private static void DisableSwiftPairNotification()
     {
         // Registry is Windows-only; calling it on macOS/Linux throws PlatformNotSupported, which
-        // crashed the Mac app at startup. Also guarantee a throw inside this method can't kill startup.
+        // would crash startup there. Also guarantee a throw inside this method can't kill startup.
         if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return;
         try
         {
@@ -192,7 +192,7 @@ public partial class App : global::Avalonia.Application
             try
             {
                 using var server = new NamedPipeServerStream(
-                    "ZendaVoTool_IPC",
+                    Program.PipeName,
                     PipeDirection.In,
                     maxNumberOfServerInstances: 1,
                     PipeTransmissionMode.Byte,
