@@ -228,7 +228,7 @@ public class DefaultTemplateSeeder
     /// </summary>
     private static TemplateSectionParameter P(
         string path, string name, string display, ParameterType type,
-        bool r, string dv, int o, bool personal = false,
+        bool isRequired, string defaultValue, int order, bool personal = false,
         string? minV = null, string? maxV = null)
     {
         return new TemplateSectionParameter
@@ -237,12 +237,12 @@ public class DefaultTemplateSeeder
             ParameterName = name,
             DisplayName = display,
             ParameterType = type,
-            IsRequired = r,
+            IsRequired = isRequired,
             IsPersonalizable = personal,
-            DefaultValue = dv,
+            DefaultValue = defaultValue,
             MinValue = minV,
             MaxValue = maxV,
-            ParameterOrder = o,
+            ParameterOrder = order,
             Description = string.Empty
         };
     }
