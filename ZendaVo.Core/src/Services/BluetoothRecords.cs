@@ -2,7 +2,7 @@ using System;
 
 namespace ZendaVo.Core.Services;
 
-/// <summary>Information about a nearby Bluetooth audio device found during discovery.</summary>
+/// <summary>Information about a nearby Bluetooth LE device found during discovery.</summary>
 /// <param name="Id">Unique device identifier (BLE address or platform device ID).</param>
 /// <param name="Name">Human-readable device name as advertised.</param>
 /// <param name="SignalStrength">Received Signal Strength Indicator in dBm (closer to 0 = stronger).</param>

@@ -61,7 +61,7 @@ public interface IBluetoothService
         CancellationToken cancellationToken = default);
     
     /// <summary>
-    /// Writes a firmware file to a BLE device
+    /// Writes one file to a BLE device
     /// </summary>
     Task<BluetoothWriteResult> WriteToDeviceAsync(
         string deviceId,

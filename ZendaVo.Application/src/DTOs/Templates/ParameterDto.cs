@@ -7,8 +7,8 @@ namespace ZendaVo.Application.DTOs.Templates;
 /// </summary>
 public record ParameterDto(
     int Id,
-    string JsonPath, // e.g., "Nested.ModelingSettings.LegCount"
-    string ParameterName, // e.g., "LegCount"
+    string JsonPath, // e.g., "system.rtc.ntp_server"
+    string ParameterName, // e.g., "ntp_server"
     string DisplayName,
     ParameterType ParameterType,
     bool IsRequired,
