@@ -255,8 +255,7 @@ public class BackupService : IBackupService
         // The password depends on this setting, so changing zipCustomSalt makes every earlier zip
         // open only with the old value.
         var customSalt = await _settings.GetAsync("zipCustomSalt", "", ct);
-        var saltString = customSalt + deviceInternalId;
-        var saltBytes = Encoding.UTF8.GetBytes(saltString);
+        var saltBytes = Encoding.UTF8.GetBytes(customSalt + deviceInternalId);
 
         // The seed is the PBKDF2 secret and the setting plus DeviceId form the salt; the same
         // three inputs always give the same password.

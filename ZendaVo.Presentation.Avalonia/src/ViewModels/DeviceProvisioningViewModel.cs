@@ -77,8 +77,7 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
     {
         try
         {
-            var available = await _bluetoothService.IsBluetoothAvailableAsync();
-            IsBluetoothAvailable = available;
+            IsBluetoothAvailable = await _bluetoothService.IsBluetoothAvailableAsync();
             BluetoothStatusMessage = IsBluetoothAvailable
                 ? string.Empty
                 : "Por favor, activa Bluetooth en tu PC y vuelve a esta aplicación.";
@@ -123,8 +122,7 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
             {
                 DiscoverStatus = "✓ Adaptador Bluetooth reiniciado — puedes escanear de nuevo";
                 // Refresh availability right away so the next scan sees the current adapter state.
-                var stillAvail = await _bluetoothService.IsBluetoothAvailableAsync();
-                IsBluetoothAvailable = stillAvail;
+                IsBluetoothAvailable = await _bluetoothService.IsBluetoothAvailableAsync();
             }
             else
             {
@@ -225,8 +223,7 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
                     }
                     else
                     {
-                        var item = new BluetoothDeviceItemViewModel(device);
-                        DiscoveredDevices.Add(item);
+                        DiscoveredDevices.Add(new BluetoothDeviceItemViewModel(device));
                     }
 
                     // Sorting by strongest signal uses Move so the existing item instances and the
