@@ -648,14 +648,14 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
                 using var doc = JsonDocument.Parse(rawJson);
                 var root = doc.RootElement;
 
-                bool v = false, m = false;
-                string dn = string.Empty;
+                bool vpn = false, mqtt = false;
+                string name = string.Empty;
 
                 if (root.TryGetProperty("connectivity", out var connEl))
                 {
-                    v = connEl.TryGetProperty("vpn", out var vpnEl) &&
+                    vpn = connEl.TryGetProperty("vpn", out var vpnEl) &&
                         vpnEl.TryGetProperty("enable_vpn", out var vpnFlagEl) && vpnFlagEl.GetBoolean();
-                    m = connEl.TryGetProperty("mqtt", out var mqttEl) &&
+                    mqtt = connEl.TryGetProperty("mqtt", out var mqttEl) &&
                         mqttEl.TryGetProperty("enable_mqtt", out var mqttFlagEl) && mqttFlagEl.GetBoolean();
                 }
 
@@ -664,11 +664,11 @@ public partial class DeviceProvisioningViewModel : ViewModelBase
                     idEl.TryGetProperty("name", out var nameEl))
                 {
                     // A JSON null name becomes empty, which skips the database lookup below.
-                    dn = nameEl.GetString() ?? string.Empty;
+                    name = nameEl.GetString() ?? string.Empty;
                 }
 
-                var r = _validationService.ValidateFromFile(path);
-                return (v, m, dn, r);
+                var validation = _validationService.ValidateFromFile(path);
+                return (vpn, mqtt, name, validation);
             });
 
             EnableVpn = vpnFlag;

@@ -142,7 +142,6 @@ public partial class TemplateEditorViewModel : ViewModelBase
 
         foreach (var section in ConfJsonSchema.BuildStandardSections(_loc))
         {
-            var sec = section;
             foreach (var p in section.Parameters)
                 p.PropertyChanged += (_, e) =>
                 {
@@ -151,7 +150,7 @@ public partial class TemplateEditorViewModel : ViewModelBase
                     if (e.PropertyName == nameof(ParameterViewModel.DefaultValue) ||
                         e.PropertyName == nameof(ParameterViewModel.IsPersonalizable))
                     {
-                        if (!_loadingTemplate) { IsTemplateDirty = true; sec.IsModified = true; }
+                        if (!_loadingTemplate) { IsTemplateDirty = true; section.IsModified = true; }
                     }
                 };
             Sections.Add(section);
@@ -202,7 +201,6 @@ public partial class TemplateEditorViewModel : ViewModelBase
                     p.IsPersonalizable = stored.IsPersonalizable;
                 }
                 // Captured per section so the handler flags the section that owns this parameter.
-                var sec = section;
                 p.PropertyChanged += (_, e) =>
                 {
                     if (e.PropertyName == nameof(ParameterViewModel.IsValueValid))
@@ -212,7 +210,7 @@ public partial class TemplateEditorViewModel : ViewModelBase
                     {
                         // Edits after loading mark both the template and the owning section as
                         // modified.
-                        if (!_loadingTemplate) { IsTemplateDirty = true; sec.IsModified = true; }
+                        if (!_loadingTemplate) { IsTemplateDirty = true; section.IsModified = true; }
                     }
                 };
             }
