@@ -113,7 +113,7 @@ public partial class GenerationWizardView : UserControl
 
         /// <summary>
         /// Builds a highlighted hint above the list of parameters; the hint keeps full opacity
-        /// while ParametersOpacity fades only the list.
+        /// while GroupOpacity fades only the list.
         /// </summary>
         public static Control BuildPersonalizableGroup()
         {
